@@ -1,0 +1,8 @@
+namespace NorviLin
+{
+    public class ARSmsg
+    {
+        public string SUID;
+        public string status;
+    }
+}

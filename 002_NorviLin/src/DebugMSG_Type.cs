@@ -1,0 +1,25 @@
+namespace NorviLin
+{
+    public enum DebugMSG_Type : int
+    {
+        ARS,
+        SMS,
+        CTRL,
+        ALL,
+        POLL,
+        always,
+        DB,
+        GPS,
+        DEV,
+        Email,
+        Debug,
+        Address,
+        CFG,
+        Routes,
+        ALERTS,
+        test
+
+    }
+
+    
+}

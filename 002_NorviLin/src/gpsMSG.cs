@@ -1,0 +1,7 @@
+namespace NorviLin
+{
+    public class gpsMSG
+    {
+        public byte[] data = null;
+    }
+}
