@@ -205,7 +205,7 @@ namespace MotoTRBO_SOC
 
             Utils.ConsWrite(DebugMSG_Type.ARS, "»»» ARS " + arsType + " from " + radioID);
 
-            Int32 dbid = DBconnThread.GetDbID4RadioID(radioID);
+            Int32 dbid = Utils.GetDBidFromSUID(radioID);
             if (dbid <= 0)
             { 
                 Utils.ConsWrite(DebugMSG_Type.ARS, "+++ Unit " + radioID + " not assigned to this gateway");
@@ -218,7 +218,7 @@ namespace MotoTRBO_SOC
                     LocationThread.SendTriggeredLocationSTOP(radioID, LocationThread.REQ_ID);
 
                 //If Event Report or emergency report, then send ack. Else don't send any ACK. Many radios send ARS but if ACK is not received they turn GPS off
-                if (ARSprops.events == header_event.gpsStarted || ARSprops.events == header_event.Emergency)
+                if (ARSprops.events == header_event.Initial_Event || ARSprops.events == header_event.Refresh_Event)
                 {
                     Byte[] sndBytes = { 0x00, 0x02, 0xBF, 0x00 };
                     udpClient.Send(sndBytes, sndBytes.Length, ep.Address.ToString(), ep.Port);
@@ -226,7 +226,7 @@ namespace MotoTRBO_SOC
 
                 }
 
-                if (ARSprops.events == header_event.gpsStarted)
+                if (ARSprops.events == header_event.Initial_Event)
                 {
                     SMSmsg sms      = new SMSmsg();
                     sms.suid        = radioID;
@@ -281,7 +281,7 @@ namespace MotoTRBO_SOC
             p.priority  = false;
             p.cntl      = false;
             p.pdu_type  = 0;
-            p.events    = header_event.unknown;
+            p.events    = header_event.UNKNOWN;
             p.encoding  = 0;
 
             Byte header = data[2];
@@ -312,10 +312,10 @@ namespace MotoTRBO_SOC
                 switch (event_param)
                 {
 
-                    case 0x00: p.events = header_event.nEvents; break;
-                    case 0x01: p.events = header_event.gpsStarted; break;
-                    case 0x02: p.events = header_event.Emergency; break;
-                    default: p.events = header_event.unknown; break;
+                    case 0x00: p.events = header_event.Unqualified_Event; break;
+                    case 0x01: p.events = header_event.Initial_Event; break;
+                    case 0x02: p.events = header_event.Refresh_Event; break;
+                    default: p.events = header_event.UNKNOWN; break;
                 }
                 p.events   = (header_event)event_param;
                 p.encoding = (Byte)(data[i] & 0x0F);

@@ -20,6 +20,7 @@ namespace MotoTRBO_SOC
         public int locPort_r;
         public int smsPort_r;
         public string gw_id;
+        public string radioNetwork;
         public bool capPlus;
         public string masterRadioIP ;
         public long masterRadioID ;
@@ -80,7 +81,8 @@ namespace MotoTRBO_SOC
                     ConfigValues.MASTER_RADIO_ID,
                     ConfigValues.CONFIRM_SMS,
                     ConfigValues.GW_RESTART,
-                    ConfigValues.AUTO_UPDATE
+                    ConfigValues.AUTO_UPDATE,
+                    ConfigValues.RADIO_NETWORK
                 }
             },
             {
@@ -235,6 +237,7 @@ namespace MotoTRBO_SOC
                 masterRadioID = Convert.ToInt32(source.Configs["GATEWAY"].Get("MasterRadioID"));
                 confSMS = Convert.ToBoolean(source.Configs["GATEWAY"].Get("confSMS"));
                 gw_restart = Convert.ToBoolean(source.Configs["GATEWAY"].Get("gw_restart"));
+                radioNetwork = source.Configs["GATEWAY"].Get("RadioNetwork");
 
                 //Added to backwards-compatibility
                 if (source.Configs["GATEWAY"].Get("autoupdate") == null)
@@ -285,7 +288,7 @@ namespace MotoTRBO_SOC
                 Utils.ConsWrite(NorviLin.DebugMSG_Type.Application_Life_Cycle, "LoadSetup() Exception: " + ex.ToString());
             }
 
-            Utils.ConsWrite(NorviLin.DebugMSG_Type.Config, "LoadSetup file OK !");
+            Utils.ConsWrite(NorviLin.DebugMSG_Type.CFG, "LoadSetup file OK !");
         }
 
         /// <summary>
@@ -325,6 +328,8 @@ namespace MotoTRBO_SOC
         public static readonly ConfigValues CONFIRM_SMS = new ConfigValues(26, "confSMS", "true");
         public static readonly ConfigValues GW_RESTART = new ConfigValues(27, "gw_restart", "false");
         public static readonly ConfigValues AUTO_UPDATE = new ConfigValues(28, "autoupdate", "true");
+        // Leading octet of a radio's address (its CAI network).
+        public static readonly ConfigValues RADIO_NETWORK = new ConfigValues(29, "RadioNetwork", "12");
 
         // MYSQL
         public static readonly ConfigValues SERVER = new ConfigValues(31, "SERVER", "ENCRYPTED_SERVER_PLACEHOLDER");
@@ -372,6 +377,31 @@ namespace MotoTRBO_SOC
         public string GetDefaultValue()
         {
             return defaultValue;
+        }
+    }
+
+    /// <summary>
+    /// A fixed set of ini sections. The name is the section text that LoadConfig reads.
+    /// </summary>
+    public sealed class ConfigHeader
+    {
+        public static readonly ConfigHeader MOTOTRBO_PORTS = new ConfigHeader(1, "MotoTRBO_ports");
+        public static readonly ConfigHeader GATEWAY = new ConfigHeader(2, "GATEWAY");
+        public static readonly ConfigHeader MYSQL = new ConfigHeader(3, "MySQL");
+        public static readonly ConfigHeader EMAIL_SERVICE = new ConfigHeader(4, "EmailService");
+
+        private readonly string name;
+        private readonly int value;
+
+        ConfigHeader(int value, string name)
+        {
+            this.name = name;
+            this.value = value;
+        }
+
+        public override string ToString()
+        {
+            return name;
         }
     }
 

@@ -346,7 +346,7 @@ namespace MotoTRBO_SOC
         public static DateTime lastEntry = DateTime.Now;
  
 
-        public static NorviLin.DebugMSG_Type debugMSG_type = NorviLin.DebugMSG_Type.All;
+        public static NorviLin.DebugMSG_Type debugMSG_type = NorviLin.DebugMSG_Type.ALL;
 
 
        

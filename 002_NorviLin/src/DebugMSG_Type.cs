@@ -17,7 +17,15 @@ namespace NorviLin
         CFG,
         Routes,
         ALERTS,
-        test
+        test,
+        Application_Life_Cycle,
+        Email_ARS,
+        EXCEPT,
+        WARN,
+        Location,
+        ERROR,
+        COMM,
+        GEOF
 
     }
 

@@ -8,11 +8,11 @@ namespace NorviLin
         {
             switch (callStatus)
             {
-                case (int)DB_CallStatus.In_Progress:
+                case (int)CallStatus.INPROGRESS:
                     return "In Progress";
-                case (int)DB_CallStatus.Hang_Time:
+                case (int)CallStatus.HANGTIME:
                     return "Hang Time";
-                case (int)DB_CallStatus.Ended:
+                case (int)CallStatus.ENDED:
                     return "Ended";
                 default:
                     return "Unknown";
@@ -23,13 +23,13 @@ namespace NorviLin
         {
             switch (callType)
             {
-                case (int)DB_CallType.ALL:
+                case (int)CallType.ALLCALL:
                     return "All Call";
-                case (int)DB_CallType.PRIVATE:
+                case (int)CallType.PRIVATECALL:
                     return "Private Call";
-                case (int)DB_CallType.GROUP:
+                case (int)CallType.GROUPCALL:
                     return "Group Call";
-                case (int)DB_CallType.EMERGENCY:
+                case (int)CallType.EMERGENCYCALL:
                     return "Emergency Call";
                 default:
                     return "Unknown";
