@@ -232,6 +232,7 @@ namespace MotoTRBO_SOC
                                                             ((POLLmsg)item.Value).speed = locdec.cell.spd;
                                                             SN_Queues.DBQueueLocation.PostItem(locdec.cell);
                                                             SN_Queues.recvPOLLQueue.PostItem((POLLmsg)item.Value);
+                                                            lock (SN_Queues.ht_pendingMsg.SyncRoot) SN_Queues.ht_pendingMsg.Remove((int)locdec.cell.seqID);
                                                             break;                            
                                                         }
                                                     }
@@ -365,7 +366,7 @@ namespace MotoTRBO_SOC
                     sendBytes[13] = (byte)(report_time & 127);
                 }
 
-                udpClient.Client.SendTo(sendBytes, new IPEndPoint(IPAddress.Parse(Utils.ID2IP("12", SUID)), port));
+                udpClient.Client.SendTo(sendBytes, new IPEndPoint(IPAddress.Parse(Utils.ID2IP(MotoTRBO_GW.cfg.radioNetwork, SUID)), port));
                 Utils.ConsWrite(DebugMSG_Type.Location, "««« Triggered location request [" + report_time + " sec] for " + SUID);
 
                 return true;
@@ -408,7 +409,7 @@ namespace MotoTRBO_SOC
                     sendBytes[16] = (byte)(report_time & 127);
                 }
 
-                udpClient.Client.SendTo(sendBytes, new IPEndPoint(IPAddress.Parse(Utils.ID2IP("12", SUID)), port));
+                udpClient.Client.SendTo(sendBytes, new IPEndPoint(IPAddress.Parse(Utils.ID2IP(MotoTRBO_GW.cfg.radioNetwork, SUID)), port));
                 Utils.ConsWrite(DebugMSG_Type.Location, "««« Triggered location request [" + report_time + " sec] for " + SUID);
 
                 return true;
@@ -432,7 +433,7 @@ namespace MotoTRBO_SOC
 
             try
             {
-                udpClient.Client.SendTo(bytes, new IPEndPoint(IPAddress.Parse(Utils.ID2IP("12", SUID)), port));
+                udpClient.Client.SendTo(bytes, new IPEndPoint(IPAddress.Parse(Utils.ID2IP(MotoTRBO_GW.cfg.radioNetwork, SUID)), port));
                 Utils.ConsWrite(DebugMSG_Type.Location, "««« Triggered location request [" + report_time + " sec] for " + SUID);
                 return true;
             }
@@ -450,13 +451,13 @@ namespace MotoTRBO_SOC
         /// </summary>
         public static void SendTriggeredLocationSTOP(string SUID, byte reqID)
         {
-            byte[] id = Utils.ID2ByteARR("12", SUID);
+            byte[] id = Utils.ID2ByteARR(MotoTRBO_GW.cfg.radioNetwork, SUID);
             byte[] bytes = new byte[] { 0x0f, 0x06, 0x22, 0x04, 0x00, 0x00, 0x00, 0x00 };
             bytes[7] = reqID;
 
             try
             {
-                udpClient.Client.SendTo(bytes, new IPEndPoint(IPAddress.Parse(Utils.ID2IP("12", SUID)), port));
+                udpClient.Client.SendTo(bytes, new IPEndPoint(IPAddress.Parse(Utils.ID2IP(MotoTRBO_GW.cfg.radioNetwork, SUID)), port));
                 Utils.ConsWrite(DebugMSG_Type.Location, "««« Triggered location STOP request for " + SUID);
             }
             catch (Exception e)
@@ -468,13 +469,13 @@ namespace MotoTRBO_SOC
        
         public static void SendTriggeredLocationSTOPCSBK(string SUID, byte reqID)
         {
-            byte[] id = Utils.ID2ByteARR("12", SUID);
+            byte[] id = Utils.ID2ByteARR(MotoTRBO_GW.cfg.radioNetwork, SUID);
             byte[] bytes = new byte[] { 0x0f, 0x05, 0x22, 0x03, 0x00, 0x00, 0x00 };
             bytes[6] = reqID;
 
             try
             {
-                udpClient.Client.SendTo(bytes, new IPEndPoint(IPAddress.Parse(Utils.ID2IP("12", SUID)), port));
+                udpClient.Client.SendTo(bytes, new IPEndPoint(IPAddress.Parse(Utils.ID2IP(MotoTRBO_GW.cfg.radioNetwork, SUID)), port));
                 Utils.ConsWrite(DebugMSG_Type.Location, "««« Triggered location STOP request for " + SUID);
             }
             catch (Exception e)
@@ -498,7 +499,7 @@ namespace MotoTRBO_SOC
 
             // Socket errors are not caught here. ProcessCommand catches them, and in that case no
             // pending poll gets a request id.
-            udpClient.Client.SendTo(bytes, new IPEndPoint(IPAddress.Parse(Utils.ID2IP("12", SUID)), port));
+            udpClient.Client.SendTo(bytes, new IPEndPoint(IPAddress.Parse(Utils.ID2IP(MotoTRBO_GW.cfg.radioNetwork, SUID)), port));
             Utils.ConsWrite(DebugMSG_Type.Location, "««« POLL location request for " + SUID + " ["+reqID_send+"]");
          }
 
@@ -521,6 +522,7 @@ namespace MotoTRBO_SOC
                 if (p_msg.m_cmd == TestCmd.REQUEST_POS)
                 {
                     SendPollRequest(p_msg.m_suid, reqID_send);
+                    lock (SN_Queues.ht_pendingMsg.SyncRoot) SN_Queues.ht_pendingMsg[reqID_send] = p_msg;
                     if (OnImmediateLocationRequest != null) OnImmediateLocationRequest(p_msg.m_suid);
 
                     bool lockTaken = false;
@@ -573,5 +575,13 @@ namespace MotoTRBO_SOC
         {
             return (udpClient == null) ? false : true;
         }
+    }
+
+    /// <summary>
+    /// Commands that pollRequestHandler carries out (the m_cmd values of MotoTRBOcmdMsg).
+    /// </summary>
+    public static class TestCmd
+    {
+        public const int REQUEST_POS = (int)MotoTRBOcmd.SEND_POLL;
     }
 }
