@@ -146,6 +146,7 @@ namespace MotoTRBO_SOC
                 if (p.ext2)
                 {
                     p.encoding = (Byte)(data[i] & 0x0F);
+                    p.seq_no |= (Byte)(data[i] & 0x60);
                     i++;
                 }
             }
@@ -159,7 +160,7 @@ namespace MotoTRBO_SOC
                 sndBytes[1] = 0x03;
                 sndBytes[2] = 0xBF;
                 sndBytes[3] = 0x00;
-                sndBytes[4] = p.seq_no;
+                sndBytes[4] = (Byte)(p.seq_no & 0x1F);
 
                 MotoTRBO_GW.smsUDPclient.Send(sndBytes, sndBytes[1] + 2, RemoteIpEndPoint.Address.ToString(), RemoteIpEndPoint.Port);
             }

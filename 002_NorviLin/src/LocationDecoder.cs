@@ -556,7 +556,7 @@ namespace NorviLin
             {
                 for (int i = startIndex; i < startIndex + len && i < data.Length; i++)
                 {
-                    nr += ((int)data[i] * (long)Math.Pow(16, start--));
+                    nr += ((int)data[i] * (long)Math.Pow(256, start--));
                 }
             }
             catch (Exception err)
