@@ -3,8 +3,11 @@
 # 127.0.0.1, delivering to local mailboxes, with one self-signed certificate for localhost that Mono
 # trusts. Users: gateway (the gateway's mailbox, gateway@localhost) and sender; passwords = names.
 set -e
-echo "postfix postfix/main_mailer_type select Local only" | debconf-set-selections
-DEBIAN_FRONTEND=noninteractive apt-get install -y -qq postfix dovecot-pop3d openssl ca-certificates ca-certificates-mono >/dev/null
+if ! dpkg -s postfix dovecot-pop3d openssl ca-certificates-mono >/dev/null 2>&1; then
+  echo "postfix postfix/main_mailer_type select Local only" | debconf-set-selections
+  apt-get update -qq
+  DEBIAN_FRONTEND=noninteractive apt-get install -y -qq postfix dovecot-pop3d openssl ca-certificates ca-certificates-mono >/dev/null
+fi
 crt=/usr/local/share/ca-certificates/gateway-mail-localhost.crt
 key=/etc/ssl/private/gateway-mail-localhost.key
 if [ ! -f "$key" ] || [ ! -f "$crt" ]; then

@@ -1,0 +1,52 @@
+using System.Collections.Generic;
+using NorviLin;
+using NUnit.Framework;
+
+namespace GatewayTests
+{
+    /// <summary>NorviLin's jobs for callers other than the gateway program.</summary>
+    [NonParallelizable]
+    public class LibraryTests
+    {
+        DBhandle db;
+
+        [SetUp]
+        public void Connect()
+        {
+            db = new DBhandle(Local.ConnStr, Local.GatewayCode);
+            db.LoadUnitInfo(Local.GatewayCode);
+        }
+
+        [Test]
+        public void QueuedAlertIsStoredAndMailedToItsContact()
+        {
+            Alert alert = ((SUinfo)SN_Queues.ht_SUInfo["1234"]).alertList[0];
+            new AlertHandler(db, "localhost", "25", "gateway@localhost", "gateway", true);
+            SN_Queues.alertQueue.PostItem(alert);
+
+            Assert.That(Local.Until(() => Local.Count("select count(*) from alert_event where alert_type_id=1 and unit_id=1") == 1));
+            Assert.That(Local.Until(() => Local.Mailbox("sender").Contains("Subject: Speeding on Radio 1234")));
+        }
+
+        [Test]
+        public void DbCallsAnswerFromTheirRows()
+        {
+            Assert.That(db.CheckGatewayIsEnabled("10001"), Is.True);
+            Assert.That(db.CheckGatewayIsEnabled("10002"), Is.False);
+
+            Assert.That(db.Insert_GW_status("10001", (int)GatewayStatus.ONLINE, "running"), Is.True);
+            Assert.That(Local.Count("select count(*) from gateway_status where gateway_id=10001 and is_connected=1 and message='running'"), Is.EqualTo(1));
+
+            Assert.That(db.GetGatewayIDForCredentials("operator", "operator"), Is.EqualTo(new List<long> { 10001 }));
+            Assert.That(db.GetGatewayIDForCredentials("operator", "wrong"), Is.Empty);
+
+            ConnPlussCFG cfg = db.LoadGWConfig();
+            Assert.That(new object[] { cfg.IP, cfg.ars_port, cfg.r_sms_port }, Is.EqualTo(new object[] { "127.0.0.1", 4005, 4008 }));
+
+            Local.Exec("insert into text_message (id, message_content, unit_id, date_created, message_type) values (90, 'pending', 1, UTC_TIMESTAMP(), 'OUT')");
+            List<SMSmsg> pending = db.CheckSMSinDB_for_unit("1234");
+            Assert.That(pending.Exists(m => m.DBmsg_id == 90 && m.msg == "pending"), Is.True);
+            Assert.That(db.CheckSMSinDB_for_unit("999"), Is.Empty);
+        }
+    }
+}
