@@ -134,7 +134,7 @@ namespace GatewayTests
         [Test]
         public void RejectedRequestIsStoppedAndSentPlain()
         {
-            using (TestRadio radio = new TestRadio(1235))
+            using (TestRadio radio = new TestRadio(1234))
             {
                 TestRadio.Send(radio.Loc, TestRadio.LocPort, TestRadio.Answer(new byte[] { 0, 0, 0, 0xEE }, 11));
                 Assert.That(TestRadio.Receive(radio.Loc, p => p[0] == 0x0F), Is.Not.Null, "stop request");
