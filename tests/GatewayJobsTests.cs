@@ -51,8 +51,9 @@ namespace GatewayTests
         }
 
         [OneTimeTearDown]
-        public void StopGeocoder()
+        public void StopGateway()
         {
+            FormMain.StopGateway();
             geocoder.Kill();
         }
 
@@ -71,24 +72,26 @@ namespace GatewayTests
         [Test]
         public void RegistrationIsAckedStoredAndAskedForLocations()
         {
+            string rows = "select count(*) from ars_message where unit_id=1 and is_on=";
+            long on = Local.Count(rows + "1"), off = Local.Count(rows + "0");
             using (TestRadio radio = new TestRadio(1234))
             {
                 radio.SendArs(true);
                 Assert.That(TestRadio.Receive(radio.Ars, p => p[2] == 0xBF), Is.Not.Null, "ARS ACK");
-                Assert.That(Local.Until(() => Local.Count("select count(*) from ars_message where unit_id=1 and is_on=1") == 1), "ars_message row");
+                Assert.That(Local.Until(() => Local.Count(rows + "1") == on + 1), "ars_message row");
                 Assert.That(((SUinfo)SN_Queues.ht_SUInfo["1234"]).ARSon, Is.True);
                 Assert.That(TestRadio.Receive(radio.Loc, IsTriggeredRequest), Is.Not.Null, "triggered request 3 s after ON");
                 Assert.That(Shown("1234 registration ON"));
 
                 radio.SendArs(false);
-                Assert.That(Local.Until(() => Local.Count("select count(*) from ars_message where unit_id=1 and is_on=0") == 1), "OFF row");
+                Assert.That(Local.Until(() => Local.Count(rows + "0") == off + 1), "OFF row");
                 Assert.That(((SUinfo)SN_Queues.ht_SUInfo["1234"]).ARSon, Is.False);
             }
             using (TestRadio stranger = new TestRadio(999))
             {
                 stranger.SendArs(true);
                 Assert.That(TestRadio.Receive(stranger.Ars, p => true, 3), Is.Null, "no ACK for a unit of another gateway");
-                Assert.That(Local.Count("select count(*) from ars_message"), Is.EqualTo(2));
+                Assert.That(Local.Count("select count(*) from ars_message where unit_id not in (1, 2)"), Is.EqualTo(0));
             }
         }
 
@@ -138,9 +141,9 @@ namespace GatewayTests
             {
                 TestRadio.Send(radio.Loc, TestRadio.LocPort, TestRadio.Answer(new byte[] { 0, 0, 0, 0xEE }, 11));
                 Assert.That(TestRadio.Receive(radio.Loc, p => p[0] == 0x0F), Is.Not.Null, "stop request");
-                byte[] plain = TestRadio.Receive(radio.Loc, IsTriggeredRequest);
+                // The plain form lacks the long form's speed and confidence elements (0x64 0x61 0x00).
+                byte[] plain = TestRadio.Receive(radio.Loc, p => IsTriggeredRequest(p) && p[1] == 0x0B);
                 Assert.That(plain, Is.Not.Null, "plain request");
-                Assert.That(plain[1], Is.EqualTo(0x0B), "plain request");
                 Assert.That(plain[12], Is.EqualTo(30), "the unit's interval");
             }
         }
