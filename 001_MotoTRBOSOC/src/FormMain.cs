@@ -32,11 +32,7 @@ namespace MotoTRBO_SOC
 
             StartGateway(new EventShown(ShowEvent));
             Text = "Gateway " + MotoTRBO_GW.cfg.gw_id;
-            FormClosed += delegate
-            {
-                StopGateway();
-                Environment.Exit(0);
-            };
+            FormClosed += delegate { StopGateway(); };
         }
 
         private void ShowEvent(String radioID, String what)
