@@ -1,4 +1,8 @@
 using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Net;
+using System.Net.Sockets;
 using NorviLin;
 using NUnit.Framework;
 
@@ -47,6 +51,36 @@ namespace GatewayTests
             List<SMSmsg> pending = db.CheckSMSinDB_for_unit("1234");
             Assert.That(pending.Exists(m => m.DBmsg_id == 90 && m.msg == "pending"), Is.True);
             Assert.That(db.CheckSMSinDB_for_unit("999"), Is.Empty);
+        }
+
+        [Test]
+        public void AddressSourcesGiveTextOrTheirFailure()
+        {
+            Process standIn = Process.Start(new ProcessStartInfo("python3", Path.Combine(Local.Repo, "stubs/geocoder.py") + " 18091 18092") { UseShellExecute = false });
+            try
+            {
+                WebRequest.DefaultWebProxy = new WebProxy("http://127.0.0.1:18091");
+                Address.serverHost = "127.0.0.1";
+                Address.serverPort = 18092;
+                Assert.That(Local.Until(() => { try { new TcpClient("127.0.0.1", 18092).Close(); return true; } catch (SocketException) { return false; } }));
+                Address address = new Address();
+                bool ok;
+
+                Assert.That(address.GetADDrFromGeocoder("44.4268", "26.1025", out ok), Is.EqualTo("4268 Parallel 44.4268 N Meridian 26.1025 E 44/26 134206"));
+                Assert.That(ok, Is.True);
+                Assert.That(address.GetADDrFromGeocoder("91", "0", out ok), Is.Empty);
+                Assert.That(ok, Is.False);
+
+                Assert.That(address.GetADDrFromServer("44.4268", "26.1025", out ok), Is.EqualTo("Near 44.4268 N, 26.1025 E"));
+                Assert.That(ok, Is.True);
+                Assert.That(address.GetADDrFromServer("91", "0", out ok), Is.EqualTo("N/A"));
+                Assert.That(ok, Is.False);
+                address.StopAddressThread();
+            }
+            finally
+            {
+                standIn.Kill();
+            }
         }
     }
 }

@@ -1,9 +1,11 @@
 using System;
+using System.Net;
 using System.Threading;
 using NorviLin;
 
 // NorviLin's jobs for callers other than the gateway program, against the local MariaDB and mail
-// servers (scripts/setup-db.sh local, scripts/setup-mail.sh). Argument: the gateway code (10001).
+// servers (scripts/setup-db.sh local, scripts/setup-mail.sh) and the address stand-in
+// (stubs/geocoder.py on ports 8089 and 10116). Argument: the gateway code (10001).
 class Program
 {
     static void Main(string[] args)
@@ -23,11 +25,27 @@ class Program
         SUinfo unit = (SUinfo)SN_Queues.ht_SUInfo["1234"];
         if (unit != null && unit.alertList.Count > 0)
         {
-            new AlertHandler(db, "localhost", "25", "gateway@localhost", "gateway", true);
+            AlertHandler alerts = new AlertHandler(db, "localhost", "25", "gateway@localhost", "gateway", true);
             SN_Queues.alertQueue.PostItem(unit.alertList[0]);
             Thread.Sleep(3000);
             Console.WriteLine("Alert '" + unit.alertList[0].Alert_name + "' stored and mailed to its contacts");
+            alerts.TestSendEmail("sender@localhost", "NorviLin example: alert mail check");
+            Console.WriteLine("Test mail sent to sender@localhost");
         }
+
+        // The geocoder.ca and address server sources, through the stand-in on this machine.
+        WebRequest.DefaultWebProxy = new WebProxy("http://127.0.0.1:8089");
+        Address.serverHost = "127.0.0.1";
+        Address address = new Address();
+        foreach (string[] p in new[] { new[] { "44.4268", "26.1025" }, new[] { "91", "200" } })
+        {
+            bool ok;
+            string text = address.GetADDrFromGeocoder(p[0], p[1], out ok);
+            Console.WriteLine("Geocoder " + p[0] + ", " + p[1] + ": '" + text + "' OK " + ok);
+            text = address.GetADDrFromServer(p[0], p[1], out ok);
+            Console.WriteLine("Address server " + p[0] + ", " + p[1] + ": '" + text + "' OK " + ok);
+        }
+        address.StopAddressThread();
 
         // A Connect Plus triggered report of radio 1234 (token 0x26) at 44.4268, 26.1025.
         byte[] packet = { 0x0D, 0x17, 0x22, 0x04, 0, 0, 0, 1, 0x51, 0x3F, 0x2F, 0x4D, 0xE3, 0x12, 0x8F, 0xD0, 0xAB, 0x0A, 0x00,

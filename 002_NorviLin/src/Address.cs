@@ -251,10 +251,16 @@ namespace NorviLin
             }
             return resultAddress;
         }
+        /// <summary>
+        /// The address server that StartTCP connects to; a caller can point it elsewhere.
+        /// </summary>
+        public static string serverHost = "203.0.113.10";
+        public static int serverPort = 10116;
+
         public void StartTCP()
         {
-            int port = 10116;
-            tcpClient = new TcpClient("203.0.113.10", port);
+            int port = serverPort;
+            tcpClient = new TcpClient(serverHost, port);
             stream = tcpClient.GetStream();
         }
         private bool running = true;
