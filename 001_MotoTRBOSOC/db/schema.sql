@@ -91,6 +91,11 @@ CREATE TABLE IF NOT EXISTS ars_message (
   is_on TINYINT(1) NOT NULL
 );
 
+-- A unit's latest registration is the state that LoadUnitInfo reads from last_position.
+CREATE TRIGGER IF NOT EXISTS ars_message_last_position AFTER INSERT ON ars_message FOR EACH ROW
+  INSERT INTO last_position (unit_id, is_on) VALUES (NEW.unit_id, NEW.is_on)
+  ON DUPLICATE KEY UPDATE is_on = NEW.is_on;
+
 -- Columns in the order of DBhandle's "INSERT into position_message values (...)".
 CREATE TABLE IF NOT EXISTS position_message (
   message_time DATETIME NOT NULL,
