@@ -1,9 +1,11 @@
 #!/bin/sh
 # Starts the gateway for a local run: builds it, writes a config.ini for this machine when there is
-# none, and runs it with the stand-ins from stubs/ (route.exe / cmd.exe on PATH, the geocoding
-# stand-in as http_proxy), under Xvfb when there is no display. Arguments go to the program (-c, -l).
+# none, sets up the radios' network (setup-radionet.sh) and runs it with the stand-ins from stubs/
+# (route.exe / cmd.exe on PATH, the geocoding stand-in as http_proxy), under Xvfb when there is no
+# display. Arguments go to the program (-c, -l).
 set -e
 repo="$(cd "$(dirname "$0")/.." && pwd)"
+"$repo/scripts/setup-radionet.sh"
 dotnet build -v q "$repo/001_MotoTRBOSOC/MotoTRBO_SOC.csproj" >/dev/null
 cd "$repo/001_MotoTRBOSOC/bin/Debug/net48"
 if [ -z "$DISPLAY" ]; then
@@ -23,7 +25,6 @@ SMSPort = 4007
 id = 10001
 capPlus = true
 MasterRadioIP = 192.168.10.1
-RadioNetwork = 127
 
 [MySQL]
 SERVER = $(enc localhost)

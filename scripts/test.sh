@@ -1,6 +1,7 @@
 #!/usr/bin/env bash
 # Builds and runs the tests on a clean checkout, as root: installs what they need, starts MariaDB,
-# the mail servers and Xvfb, runs dotnet test and ends with a line "N passed, N failed".
+# the mail servers and Xvfb, sets up the radios' network, runs dotnet test and ends with a line
+# "N passed, N failed".
 set -uo pipefail
 cd "$(dirname "$0")/.."
 export DEBIAN_FRONTEND=noninteractive
@@ -9,6 +10,7 @@ if ! command -v mono >/dev/null || ! dpkg -s libnini1.1-cil mariadb-server xvfb 
 fi
 scripts/setup-db.sh || exit 1
 scripts/setup-mail.sh || exit 1
+scripts/setup-radionet.sh || exit 1
 if [ -z "${DISPLAY:-}" ]; then
   (Xvfb :99 -screen 0 1280x800x24 >/dev/null 2>&1 &)
   sleep 1

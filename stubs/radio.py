@@ -3,22 +3,27 @@
 formats as ARSThread, LocationThread/LocationDecoder, ReceiveSMSThread and SendSMSThread write and
 read them.
 
-It binds its own address NET.a.b.c (its radio id in the last three octets) on the gateway's
-location and text ports, and an ARS socket on a free port. Lines on standard input:
+It adds its own address 12.a.b.c (its radio id in the last three octets, on the radios' network) to
+lo while it runs (as root; scripts/setup-radionet.sh routes the rest of 12/8 to a dead end), binds
+it on the gateway's location and text ports and an ARS socket on a free port, and sends to the
+gateway at 127.0.0.1. Lines on standard input:
   ars on | ars off    registration / deregistration, with the event that asks for an ACK
   sms TEXT            a text to the gateway, asking for an ACK
   quit
 By itself it answers triggered location requests and then reports every interval seconds until a
-stop request, answers poll requests with a report carrying their request id, and ACKs texts.
+stop request, answers poll requests with a report carrying their request id, and ACKs texts. Poll
+answers and text ACKs go out about a second later, as over the air, without holding up the rest.
 --reject-long rejects the long form of the triggered request with result 11.
 """
 import argparse
 import datetime
 import socket
+import subprocess
 import sys
 import threading
 
 LOCK = threading.Lock()
+AIR_DELAY = 1.0  # seconds before a poll answer or a text ACK
 
 
 def log(*parts):
@@ -59,7 +64,8 @@ class Radio:
     def __init__(self, args):
         self.args = args
         rid = args.id
-        self.ip = "%s.%d.%d.%d" % (args.net, (rid >> 16) & 0xFF, (rid >> 8) & 0xFF, rid & 0xFF)
+        self.ip = "12.%d.%d.%d" % ((rid >> 16) & 0xFF, (rid >> 8) & 0xFF, rid & 0xFF)
+        self.on_lo("add")
         self.loc = self.bind(args.loc_port)
         self.sms = self.bind(args.sms_port)
         self.ars = self.bind(0)
@@ -67,6 +73,9 @@ class Radio:
         self.reporting = None  # request id of the running triggered session
         for sock, handler in ((self.loc, self.on_location), (self.sms, self.on_text), (self.ars, self.on_ars)):
             threading.Thread(target=self.receive, args=(sock, handler), daemon=True).start()
+
+    def on_lo(self, verb):
+        subprocess.run(["ip", "addr", verb, self.ip + "/32", "dev", "lo"], stderr=subprocess.DEVNULL)
 
     def bind(self, port):
         sock = socket.socket(socket.AF_INET, socket.SOCK_DGRAM)
@@ -82,6 +91,9 @@ class Radio:
     def send(self, sock, port, data, what):
         log(">>>", what, data.hex(" "))
         sock.sendto(data, (self.args.gateway, port))
+
+    def send_later(self, *args):
+        threading.Timer(AIR_DELAY, self.send, args).start()
 
     # ---- registrations
     def send_ars(self, on):
@@ -120,7 +132,7 @@ class Radio:
             self.send(self.loc, self.args.loc_port, bytes([0x11, len(ans)]) + ans, "stop answer")
         elif doc == 0x05:
             log("<<< poll request id", req_id.hex())
-            self.send(self.loc, self.args.loc_port, self.report(0x07, req_id), "poll answer")
+            self.send_later(self.loc, self.args.loc_port, self.report(0x07, req_id), "poll answer")
         else:
             log("<<< location packet?", data.hex(" "))
 
@@ -140,7 +152,7 @@ class Radio:
         text = bytes(b for b in data[6:] if b).decode("latin-1")
         log("<<< text [%s] seq %d" % (text, seq))
         if header & 0x40:
-            self.send(self.sms, self.args.sms_port, bytes([0, 4, 0xBF, 0, 0x80 | (seq & 0x1F), seq & 0x60]), "text ACK seq %d" % seq)
+            self.send_later(self.sms, self.args.sms_port, bytes([0, 4, 0xBF, 0, 0x80 | (seq & 0x1F), seq & 0x60]), "text ACK seq %d" % seq)
 
     def send_text(self, text):
         self.sms_seq = self.sms_seq % 100 + 1
@@ -152,7 +164,6 @@ class Radio:
 def main():
     p = argparse.ArgumentParser(description="Radio stand-in")
     p.add_argument("--id", type=int, required=True)
-    p.add_argument("--net", default="127")
     p.add_argument("--gateway", default="127.0.0.1")
     p.add_argument("--ars-port", type=int, default=4005)
     p.add_argument("--loc-port", type=int, default=4001)
@@ -164,16 +175,19 @@ def main():
     p.add_argument("--reject-long", action="store_true")
     radio = Radio(p.parse_args())
     log("radio %d on %s" % (radio.args.id, radio.ip))
-    for line in sys.stdin:
-        cmd = line.strip()
-        if cmd in ("ars on", "ars off"):
-            radio.send_ars(cmd == "ars on")
-        elif cmd.startswith("sms "):
-            radio.send_text(cmd[4:])
-        elif cmd == "quit":
-            break
-        elif cmd:
-            log("commands: ars on | ars off | sms TEXT | quit")
+    try:
+        for line in sys.stdin:
+            cmd = line.strip()
+            if cmd in ("ars on", "ars off"):
+                radio.send_ars(cmd == "ars on")
+            elif cmd.startswith("sms "):
+                radio.send_text(cmd[4:])
+            elif cmd == "quit":
+                break
+            elif cmd:
+                log("commands: ars on | ars off | sms TEXT | quit")
+    finally:
+        radio.on_lo("del")
 
 
 if __name__ == "__main__":

@@ -34,11 +34,10 @@ namespace GatewayTests
 
             IniConfigSource ini = new IniConfigSource("config.ini");
             Assert.That(ini.Configs["MotoTRBO_ports"].GetKeys(), Is.EquivalentTo(new[] { "LocationPort", "ARSPort", "SMSPort" }));
-            Assert.That(ini.Configs["GATEWAY"].GetKeys(), Has.Length.EqualTo(10).And.Contain("RadioNetwork"));
+            Assert.That(ini.Configs["GATEWAY"].GetKeys(), Has.Length.EqualTo(9));
             Assert.That(ini.Configs["MySQL"].GetKeys(), Is.EquivalentTo(new[] { "SERVER", "DATABASE", "UID", "PASSWORD" }));
             Assert.That(ini.Configs["EmailService"].GetKeys(), Has.Length.EqualTo(8));
             Assert.That(cfg.gw_id, Is.EqualTo("666666"));
-            Assert.That(cfg.radioNetwork, Is.EqualTo("12"));
             Assert.That(cfg.capPlus, Is.True);
             Assert.That(cfg.pop3Port, Is.EqualTo("995"));
 

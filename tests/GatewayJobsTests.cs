@@ -14,7 +14,7 @@ namespace GatewayTests
 {
     /// <summary>
     /// The gateway started as FormMain starts it, against the local MariaDB and mail servers, with
-    /// the tests playing the radios over loopback UDP (config.ini's radio network is 127).
+    /// the tests playing the radios on network 12, their addresses on lo (scripts/setup-radionet.sh).
     /// Units 1234 and 1235 are this gateway's, 999 is not.
     /// </summary>
     [TestFixture, NonParallelizable]
@@ -32,7 +32,7 @@ namespace GatewayTests
             Environment.CurrentDirectory = dir;
             File.WriteAllText("config.ini", string.Join("\n",
                 "[MotoTRBO_ports]", "LocationPort = " + TestRadio.LocPort, "ARSPort = " + TestRadio.ArsPort, "SMSPort = " + TestRadio.SmsPort,
-                "[GATEWAY]", "id = " + Local.GatewayCode, "capPlus = true", "MasterRadioIP = 192.168.10.1", "RadioNetwork = 127",
+                "[GATEWAY]", "id = " + Local.GatewayCode, "capPlus = true", "MasterRadioIP = 192.168.10.1",
                 "[MySQL]", "SERVER = " + Encryption.Encrypt("localhost"), "DATABASE = " + Encryption.Encrypt("norritor301"),
                 "UID = " + Encryption.Encrypt("gateway"), "PASSWORD = " + Encryption.Encrypt("gateway"),
                 "[EmailService]", "Enable = true", "User = gateway@localhost", "Pass = gateway", "Pop3Server = localhost", "Pop3Port = 995",
@@ -85,6 +85,7 @@ namespace GatewayTests
 
                 radio.SendArs(false);
                 Assert.That(Local.Until(() => Local.Count(rows + "0") == off + 1), "OFF row");
+                Assert.That(Local.Count("select is_on from last_position where unit_id=1"), Is.EqualTo(0));
                 Assert.That(((SUinfo)SN_Queues.ht_SUInfo["1234"]).ARSon, Is.False);
             }
             using (TestRadio stranger = new TestRadio(999))
@@ -104,8 +105,8 @@ namespace GatewayTests
                 using (TestRadio radio = new TestRadio(1234))
                 {
                     radio.SendArs(true);
-                    // Received on 127.0.4.210 here: the radio gateway is the address before it.
-                    Assert.That(Local.Until(() => Routes().Contains("12.0.4.210  255.255.255.255    127.0.4.209")), Routes());
+                    // Received from 12.0.4.210 here: the radio gateway is the address before it.
+                    Assert.That(Local.Until(() => Routes().Contains("12.0.4.210  255.255.255.255    12.0.4.209")), Routes());
                 }
             }
             finally
@@ -217,7 +218,11 @@ namespace GatewayTests
         {
             using (TestRadio radio = new TestRadio(1235))
             {
-                Local.Exec("insert into last_position values (2, 1) on duplicate key update is_on=1; update unit set reporting_seconds=45 where id=2");
+                // Registered through the gateway; the state stays on across the next unit reload.
+                radio.SendArs(true);
+                Assert.That(TestRadio.Receive(radio.Ars, p => p[2] == 0xBF), Is.Not.Null, "ARS ACK");
+                Assert.That(Local.Until(() => Local.Count("select count(*) from last_position where unit_id=2 and is_on=1") == 1), "state stored");
+                Local.Exec("update unit set reporting_seconds=45 where id=2");
                 Assert.That(TestRadio.Receive(radio.Loc, p => IsTriggeredRequest(p) && p[15] == 45, 75), Is.Not.Null);
             }
         }

@@ -86,19 +86,21 @@ namespace GatewayTests
     }
 
     /// <summary>
-    /// A radio played by the test over loopback UDP: its address is 127 + its id, bound on the
-    /// gateway's location and text ports, and an ARS socket on a free port.
+    /// A radio played by the test over UDP: its address is 12 + its id, added to lo while it runs,
+    /// bound on the gateway's location and text ports, and an ARS socket on a free port.
     /// </summary>
     public class TestRadio : IDisposable
     {
         public const int LocPort = 14001, ArsPort = 14005, SmsPort = 14007;
-        static readonly IPEndPoint Gateway = new IPEndPoint(IPAddress.Loopback, 0);
 
         public readonly UdpClient Loc, Sms, Ars;
+        readonly string address;
 
         public TestRadio(int id)
         {
-            IPAddress ip = IPAddress.Parse(Utils.ID2IP("127", id.ToString()));
+            address = Utils.ID2IP("12", id.ToString());
+            OnLoopback("add");
+            IPAddress ip = IPAddress.Parse(address);
             Loc = Bind(ip, LocPort);
             Sms = Bind(ip, SmsPort);
             Ars = Bind(ip, 0);
@@ -198,6 +200,12 @@ namespace GatewayTests
             Loc.Close();
             Sms.Close();
             Ars.Close();
+            OnLoopback("del");
+        }
+
+        void OnLoopback(string verb)
+        {
+            System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("ip", "addr " + verb + " " + address + "/32 dev lo") { UseShellExecute = false }).WaitForExit();
         }
     }
 }

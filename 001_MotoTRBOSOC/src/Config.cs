@@ -20,7 +20,6 @@ namespace MotoTRBO_SOC
         public int locPort_r;
         public int smsPort_r;
         public string gw_id;
-        public string radioNetwork;
         public bool capPlus;
         public string masterRadioIP ;
         public long masterRadioID ;
@@ -81,8 +80,7 @@ namespace MotoTRBO_SOC
                     ConfigValues.MASTER_RADIO_ID,
                     ConfigValues.CONFIRM_SMS,
                     ConfigValues.GW_RESTART,
-                    ConfigValues.AUTO_UPDATE,
-                    ConfigValues.RADIO_NETWORK
+                    ConfigValues.AUTO_UPDATE
                 }
             },
             {
@@ -237,7 +235,6 @@ namespace MotoTRBO_SOC
                 masterRadioID = Convert.ToInt32(source.Configs["GATEWAY"].Get("MasterRadioID"));
                 confSMS = Convert.ToBoolean(source.Configs["GATEWAY"].Get("confSMS"));
                 gw_restart = Convert.ToBoolean(source.Configs["GATEWAY"].Get("gw_restart"));
-                radioNetwork = source.Configs["GATEWAY"].Get("RadioNetwork");
 
                 //Added to backwards-compatibility
                 if (source.Configs["GATEWAY"].Get("autoupdate") == null)
@@ -328,8 +325,6 @@ namespace MotoTRBO_SOC
         public static readonly ConfigValues CONFIRM_SMS = new ConfigValues(26, "confSMS", "true");
         public static readonly ConfigValues GW_RESTART = new ConfigValues(27, "gw_restart", "false");
         public static readonly ConfigValues AUTO_UPDATE = new ConfigValues(28, "autoupdate", "true");
-        // Leading octet of a radio's address (its CAI network).
-        public static readonly ConfigValues RADIO_NETWORK = new ConfigValues(29, "RadioNetwork", "12");
 
         // MYSQL
         public static readonly ConfigValues SERVER = new ConfigValues(31, "SERVER", "ENCRYPTED_SERVER_PLACEHOLDER");

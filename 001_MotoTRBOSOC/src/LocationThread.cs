@@ -366,7 +366,7 @@ namespace MotoTRBO_SOC
                     sendBytes[13] = (byte)(report_time & 127);
                 }
 
-                udpClient.Client.SendTo(sendBytes, new IPEndPoint(IPAddress.Parse(Utils.ID2IP(MotoTRBO_GW.cfg.radioNetwork, SUID)), port));
+                udpClient.Client.SendTo(sendBytes, new IPEndPoint(IPAddress.Parse(Utils.ID2IP("12", SUID)), port));
                 Utils.ConsWrite(DebugMSG_Type.Location, "««« Triggered location request [" + report_time + " sec] for " + SUID);
 
                 return true;
@@ -409,7 +409,7 @@ namespace MotoTRBO_SOC
                     sendBytes[16] = (byte)(report_time & 127);
                 }
 
-                udpClient.Client.SendTo(sendBytes, new IPEndPoint(IPAddress.Parse(Utils.ID2IP(MotoTRBO_GW.cfg.radioNetwork, SUID)), port));
+                udpClient.Client.SendTo(sendBytes, new IPEndPoint(IPAddress.Parse(Utils.ID2IP("12", SUID)), port));
                 Utils.ConsWrite(DebugMSG_Type.Location, "««« Triggered location request [" + report_time + " sec] for " + SUID);
 
                 return true;
@@ -433,7 +433,7 @@ namespace MotoTRBO_SOC
 
             try
             {
-                udpClient.Client.SendTo(bytes, new IPEndPoint(IPAddress.Parse(Utils.ID2IP(MotoTRBO_GW.cfg.radioNetwork, SUID)), port));
+                udpClient.Client.SendTo(bytes, new IPEndPoint(IPAddress.Parse(Utils.ID2IP("12", SUID)), port));
                 Utils.ConsWrite(DebugMSG_Type.Location, "««« Triggered location request [" + report_time + " sec] for " + SUID);
                 return true;
             }
@@ -451,13 +451,13 @@ namespace MotoTRBO_SOC
         /// </summary>
         public static void SendTriggeredLocationSTOP(string SUID, byte reqID)
         {
-            byte[] id = Utils.ID2ByteARR(MotoTRBO_GW.cfg.radioNetwork, SUID);
+            byte[] id = Utils.ID2ByteARR("12", SUID);
             byte[] bytes = new byte[] { 0x0f, 0x06, 0x22, 0x04, 0x00, 0x00, 0x00, 0x00 };
             bytes[7] = reqID;
 
             try
             {
-                udpClient.Client.SendTo(bytes, new IPEndPoint(IPAddress.Parse(Utils.ID2IP(MotoTRBO_GW.cfg.radioNetwork, SUID)), port));
+                udpClient.Client.SendTo(bytes, new IPEndPoint(IPAddress.Parse(Utils.ID2IP("12", SUID)), port));
                 Utils.ConsWrite(DebugMSG_Type.Location, "««« Triggered location STOP request for " + SUID);
             }
             catch (Exception e)
@@ -469,13 +469,13 @@ namespace MotoTRBO_SOC
        
         public static void SendTriggeredLocationSTOPCSBK(string SUID, byte reqID)
         {
-            byte[] id = Utils.ID2ByteARR(MotoTRBO_GW.cfg.radioNetwork, SUID);
+            byte[] id = Utils.ID2ByteARR("12", SUID);
             byte[] bytes = new byte[] { 0x0f, 0x05, 0x22, 0x03, 0x00, 0x00, 0x00 };
             bytes[6] = reqID;
 
             try
             {
-                udpClient.Client.SendTo(bytes, new IPEndPoint(IPAddress.Parse(Utils.ID2IP(MotoTRBO_GW.cfg.radioNetwork, SUID)), port));
+                udpClient.Client.SendTo(bytes, new IPEndPoint(IPAddress.Parse(Utils.ID2IP("12", SUID)), port));
                 Utils.ConsWrite(DebugMSG_Type.Location, "««« Triggered location STOP request for " + SUID);
             }
             catch (Exception e)
@@ -499,7 +499,7 @@ namespace MotoTRBO_SOC
 
             // Socket errors are not caught here. ProcessCommand catches them, and in that case no
             // pending poll gets a request id.
-            udpClient.Client.SendTo(bytes, new IPEndPoint(IPAddress.Parse(Utils.ID2IP(MotoTRBO_GW.cfg.radioNetwork, SUID)), port));
+            udpClient.Client.SendTo(bytes, new IPEndPoint(IPAddress.Parse(Utils.ID2IP("12", SUID)), port));
             Utils.ConsWrite(DebugMSG_Type.Location, "««« POLL location request for " + SUID + " ["+reqID_send+"]");
          }
 

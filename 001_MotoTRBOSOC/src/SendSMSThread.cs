@@ -98,7 +98,7 @@ namespace MotoTRBO_SOC
             {
                 byte[] bodyPacket = PackSMS(p_msg.msg, p_msg.req_conf);
                 Utils.ConsWrite(DebugMSG_Type.SMS, "««« SMS [" + p_msg.msg + "] to " + p_msg.suid);
-                MotoTRBO_GW.smsUDPclient.Send(bodyPacket, bodyPacket.Length, Utils.ID2IP(MotoTRBO_GW.cfg.radioNetwork, p_msg.suid), remoteSMSport);
+                MotoTRBO_GW.smsUDPclient.Send(bodyPacket, bodyPacket.Length, Utils.ID2IP("12", p_msg.suid), remoteSMSport);
                 if (OnSMSSent != null) OnSMSSent(p_msg.msg, p_msg.suid);
                 return true;
             }
