@@ -42,7 +42,7 @@ namespace GatewayTests
             routeTable = Path.Combine(dir, "route_table.txt");
             Environment.SetEnvironmentVariable("ROUTE_TABLE", routeTable);
             Environment.SetEnvironmentVariable("PATH", Path.Combine(Local.Repo, "stubs/route") + ":" + Environment.GetEnvironmentVariable("PATH"));
-            geocoder = Process.Start(new ProcessStartInfo("python3", Path.Combine(Local.Repo, "stubs/geocoder.py") + " 18089 18090") { UseShellExecute = false });
+            geocoder = Local.StartAddressStandIn(18089, 18090);
             WebRequest.DefaultWebProxy = new WebProxy("http://127.0.0.1:18089");
 
             FormMain.StartGateway(delegate (string radio, string what) { lock (shown) shown.Add(radio + " " + what); });

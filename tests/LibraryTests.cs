@@ -1,8 +1,6 @@
 using System.Collections.Generic;
 using System.Diagnostics;
-using System.IO;
 using System.Net;
-using System.Net.Sockets;
 using NorviLin;
 using NUnit.Framework;
 
@@ -56,13 +54,12 @@ namespace GatewayTests
         [Test]
         public void AddressSourcesGiveTextOrTheirFailure()
         {
-            Process standIn = Process.Start(new ProcessStartInfo("python3", Path.Combine(Local.Repo, "stubs/geocoder.py") + " 18091 18092") { UseShellExecute = false });
+            Process standIn = Local.StartAddressStandIn(18091, 18092);
             try
             {
                 WebRequest.DefaultWebProxy = new WebProxy("http://127.0.0.1:18091");
                 Address.serverHost = "127.0.0.1";
                 Address.serverPort = 18092;
-                Assert.That(Local.Until(() => { try { new TcpClient("127.0.0.1", 18092).Close(); return true; } catch (SocketException) { return false; } }));
                 Address address = new Address();
                 bool ok;
 

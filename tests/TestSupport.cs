@@ -1,4 +1,5 @@
 using System;
+using System.Diagnostics;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
@@ -76,6 +77,17 @@ namespace GatewayTests
                 Thread.Sleep(200);
             }
             return true;
+        }
+
+        /// <summary>
+        /// stubs/geocoder.py on these ports, once its HTTP port (bound after the server port) accepts.
+        /// </summary>
+        public static Process StartAddressStandIn(int httpPort, int serverPort)
+        {
+            Process standIn = Process.Start(new ProcessStartInfo("python3",
+                Path.Combine(Repo, "stubs/geocoder.py") + " " + httpPort + " " + serverPort) { UseShellExecute = false });
+            Until(() => { try { new TcpClient("127.0.0.1", httpPort).Close(); return true; } catch (SocketException) { return false; } });
+            return standIn;
         }
 
         public static string Mailbox(string user)
@@ -205,7 +217,7 @@ namespace GatewayTests
 
         void OnLoopback(string verb)
         {
-            System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("ip", "addr " + verb + " " + address + "/32 dev lo") { UseShellExecute = false }).WaitForExit();
+            Process.Start(new ProcessStartInfo("ip", "addr " + verb + " " + address + "/32 dev lo") { UseShellExecute = false }).WaitForExit();
         }
     }
 }

@@ -259,8 +259,7 @@ namespace NorviLin
 
         public void StartTCP()
         {
-            int port = serverPort;
-            tcpClient = new TcpClient(serverHost, port);
+            tcpClient = new TcpClient(serverHost, serverPort);
             stream = tcpClient.GetStream();
         }
         private bool running = true;
