@@ -1,7 +1,8 @@
 #!/bin/sh
-# Local mail servers for runs and tests: postfix (SMTP with STARTTLS) and dovecot (POP3 over SSL) on
-# 127.0.0.1, delivering to local mailboxes, with one self-signed certificate for localhost that Mono
-# trusts. Users: gateway (the gateway's mailbox, gateway@localhost) and sender; passwords = names.
+# Local mail servers for runs and tests: postfix (SMTP with STARTTLS, and without TLS on port 2525)
+# and dovecot (POP3 over SSL) on 127.0.0.1, delivering to local mailboxes, with one self-signed
+# certificate for localhost that Mono trusts. Users: gateway (the gateway's mailbox,
+# gateway@localhost) and sender; passwords = names.
 set -e
 if ! dpkg -s postfix dovecot-pop3d openssl ca-certificates-mono >/dev/null 2>&1; then
   echo "postfix postfix/main_mailer_type select Local only" | debconf-set-selections
@@ -16,6 +17,7 @@ if [ ! -f "$key" ] || [ ! -f "$crt" ]; then
   update-ca-certificates >/dev/null
 fi
 postconf -e inet_interfaces=127.0.0.1 "smtpd_tls_cert_file=$crt" "smtpd_tls_key_file=$key" smtpd_tls_security_level=may
+postconf -Me "2525/inet=2525 inet n - n - - smtpd -o smtpd_tls_security_level=none"
 cat > /etc/dovecot/local.conf <<CONF
 listen = 127.0.0.1
 ssl = yes

@@ -1,6 +1,9 @@
+using System;
 using System.Collections.Generic;
 using System.Diagnostics;
+using System.IO;
 using System.Net;
+using System.Threading;
 using NorviLin;
 using NUnit.Framework;
 
@@ -23,11 +26,57 @@ namespace GatewayTests
         public void QueuedAlertIsStoredAndMailedToItsContact()
         {
             Alert alert = ((SUinfo)SN_Queues.ht_SUInfo["1234"]).alertList[0];
-            new AlertHandler(db, "localhost", "25", "gateway@localhost", "gateway", true);
+            // Without SSL, as set, on postfix's port that offers no TLS.
+            new AlertHandler(db, "localhost", "2525", "gateway@localhost", "gateway", false);
             SN_Queues.alertQueue.PostItem(alert);
 
             Assert.That(Local.Until(() => Local.Count("select count(*) from alert_event where alert_type_id=1 and unit_id=1") == 1));
             Assert.That(Local.Until(() => Local.Mailbox("sender").Contains("Subject: Speeding on Radio 1234")));
+
+            // A contact the mail server refuses doesn't keep the mail from the next one.
+            Local.Exec("insert into alert_definition (id, class, name, notification_type_id) values (2, 'norritor.SpeedAlertDefinition', 'Stopped', 1);"
+                + "insert into contact (id, email) values (2, 'nosuchuser@localhost'), (3, 'sender@localhost');"
+                + "insert into alert_definition_contact values (2, 2), (2, 3)");
+            SN_Queues.alertQueue.PostItem(new Alert { AlertDbID = 2, UnitDbID = 1, UnitName = "Radio 1234", Alert_name = "Stopped", Alert_description = "" });
+            Assert.That(Local.Until(() => Local.Mailbox("sender").Contains("Subject: Stopped on Radio 1234")));
+        }
+
+        [Test]
+        public void StartDBKeepsTryingWhileTheServerIsUnreachable()
+        {
+            DBhandle unreachable = new DBhandle("SERVER=127.0.0.1; PORT=1; DATABASE=norritor301; UID=gateway; PASSWORD=gateway; Pooling=false;", Local.GatewayCode);
+            Thread loop = new Thread(unreachable.StartDB);
+            loop.IsBackground = true;
+            loop.Start();
+            try
+            {
+                // Attempts come every 10 s: the loop is still on after the second one failed.
+                Assert.That(loop.Join(12000), Is.False);
+                unreachable.StopDB();
+                Assert.That(loop.Join(2000), Is.True);
+            }
+            finally
+            {
+                new DBhandle(Local.ConnStr, Local.GatewayCode);
+            }
+        }
+
+        [Test]
+        public void LoggedErrorsReachTheErrorLog()
+        {
+            string dir = Path.Combine(Path.GetTempPath(), "logtest_" + Guid.NewGuid().ToString("N"));
+            LOGS.WRITE_LOGS = true;
+            try
+            {
+                new LOGS(dir);
+                LOGS.LOG_Error("no route to radio 1234");
+                string errorLog = Path.Combine(dir, "Logs", "error.log");
+                Assert.That(Local.Until(() => File.Exists(errorLog) && File.ReadAllText(errorLog).Contains("no route to radio 1234")));
+            }
+            finally
+            {
+                LOGS.WRITE_LOGS = false;
+            }
         }
 
         [Test]

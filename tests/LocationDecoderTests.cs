@@ -23,6 +23,35 @@ namespace GatewayTests
             Assert.That(d.cell.seqID, Is.EqualTo(0xEE));
         }
 
+        /// <summary>The report without its time element (0x34 and five bytes).</summary>
+        static byte[] WithoutTime(byte[] report)
+        {
+            int at = Array.IndexOf(report, (byte)0x34, 4);
+            byte[] rest = new byte[report.Length - 6];
+            Array.Copy(report, rest, at);
+            Array.Copy(report, at + 6, rest, at, rest.Length - at);
+            rest[1] -= 6;
+            return rest;
+        }
+
+        [Test]
+        public void ReportWithoutTimeIsTakenAsNowAndSuccessTokenIsNoError()
+        {
+            byte[] report = WithoutTime(TestRadio.Report(0x0D, new byte[] { 0, 0, 0, 0xEE }, Time, 44.4268, 26.1025, 10));
+            // The success token (0x38) before the point.
+            byte[] withSuccess = new byte[report.Length + 1];
+            int point = Array.IndexOf(report, (byte)0x51, 4);
+            Array.Copy(report, withSuccess, point);
+            withSuccess[point] = 0x38;
+            Array.Copy(report, point, withSuccess, point + 1, report.Length - point);
+            withSuccess[1] += 1;
+            LocationDecoder d = new LocationDecoder("1234", withSuccess, false);
+
+            Assert.That(d.result, Is.EqualTo(0));
+            Assert.That(double.Parse(d.cell.lat), Is.EqualTo(44.4268).Within(1e-6));
+            Assert.That(d.cell.location_time, Is.EqualTo(DateTime.UtcNow).Within(TimeSpan.FromMinutes(1)));
+        }
+
         [Test]
         public void RequestIdsAreReadByteByByte()
         {
@@ -54,6 +83,8 @@ namespace GatewayTests
             Assert.That(d.RadioID, Is.EqualTo("1234"));
             Assert.That(double.Parse(d.cell.lng), Is.EqualTo(20).Within(1e-6));
             Assert.That(d.cell.location_time, Is.EqualTo(Time));
+
+            Assert.That(new LocationDecoder(WithoutTime(withId)).cell.location_time, Is.EqualTo(DateTime.UtcNow).Within(TimeSpan.FromMinutes(1)));
         }
     }
 }

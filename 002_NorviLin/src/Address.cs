@@ -50,8 +50,8 @@ namespace NorviLin
             // The hash is taken from the doubles before they are turned into strings, so the key
             // does not depend on how ToString formats them.
             this.addr_hash = Utils.Compute4digitALG(lat, lng);
-            this.lat = lat.ToString();
-            this.lng = lng.ToString();
+            this.lat = lat.ToString(System.Globalization.CultureInfo.InvariantCulture);
+            this.lng = lng.ToString(System.Globalization.CultureInfo.InvariantCulture);
         }
 
         /// <summary>

@@ -57,17 +57,25 @@ namespace NorviLin
                         {
                             for (int i = 0; i < alertItem.Notification_email.Count; i++)
                             {
-                                MailMessage mail = new MailMessage();
+                                try
+                                {
+                                    using (MailMessage mail = new MailMessage())
+                                    {
+                                        mail.From = new MailAddress(logName);
+                                        mail.To.Add((string)alertItem.Notification_email[i]);
+                                        mail.Subject = alertItem.Alert_name + " on " + alertItem.UnitName;
 
-                                mail.From = new MailAddress(logName);
-                                mail.To.Add((string)alertItem.Notification_email[i]);
-                                mail.Subject = alertItem.Alert_name + " on " + alertItem.UnitName;
+                                        mail.Body = System.Net.WebUtility.HtmlEncode(alertItem.Alert_name) + " on " + System.Net.WebUtility.HtmlEncode(alertItem.UnitName) + " Alert description: " + System.Net.WebUtility.HtmlEncode(alertItem.Alert_description);
+                                        mail.IsBodyHtml = true;
 
-                                mail.Body = System.Net.WebUtility.HtmlEncode(alertItem.Alert_name) + " on " + System.Net.WebUtility.HtmlEncode(alertItem.UnitName) + " Alert description: " + System.Net.WebUtility.HtmlEncode(alertItem.Alert_description);
-                                mail.IsBodyHtml = true;
-
-                                EmailServerSSL.sendEmail(serverIP, port, logName, pass, mail, true);
-                                Utils.ConsWrite(DebugMSG_Type.ALERTS, "$$$$$ EMAIL sent to:" + alertItem.Notification_email[i]);
+                                        EmailServerSSL.sendEmail(serverIP, port, logName, pass, mail, ssl);
+                                        Utils.ConsWrite(DebugMSG_Type.ALERTS, "$$$$$ EMAIL sent to:" + alertItem.Notification_email[i]);
+                                    }
+                                }
+                                catch (Exception ex)
+                                {
+                                    Utils.ConsWrite(DebugMSG_Type.always, "EMAIL to " + alertItem.Notification_email[i] + " failed: " + ex.ToString());
+                                }
                             }
 
                         }

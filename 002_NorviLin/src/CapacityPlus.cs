@@ -18,6 +18,8 @@ namespace NorviLin
             Process = new Process();
             ProcessInfo.UseShellExecute = false;
             Process = Process.Start(ProcessInfo);
+            Process.WaitForExit();
+            Process.Close();
         }
 
         private static void DeletePreviousTRBORoutes()
@@ -98,7 +100,7 @@ namespace NorviLin
             {
                 foreach (NetworkInterface ni in interfaces)
                 {
-                    if (ni.Description.Contains("MOTOTRBO"))
+                    if (ni.Description.Contains("MOTOTRBO") && ni.Supports(NetworkInterfaceComponent.IPv4))
                     {
                         GatewayID_IP tempGwID = new GatewayID_IP();
                         IPInterfaceProperties adapterProperties = ni.GetIPProperties();

@@ -65,7 +65,7 @@ namespace NorviLin
             {
                 if (trys++ % 20 == 0)
                 {
-                    if (connection != null) StopDB();
+                    if (connection != null) connection.Close();
                     try
                     {
                         Utils.ConsWrite(DebugMSG_Type.always, "»»»»»»»»»»»»»»»»»»»»»»»»»»»»»»«««««««««««««««««««««««««««««««");
@@ -307,7 +307,7 @@ namespace NorviLin
                                     }
                                 }
                                 reader.Close();
-                                Utils.ConsWrite(DebugMSG_Type.always, string.Format("Loaded {0} units [{1} new] in {2} ms", unitcount, _newUnits, (DateTime.Now.Subtract(start)).Milliseconds));
+                                Utils.ConsWrite(DebugMSG_Type.always, string.Format("Loaded {0} units [{1} new] in {2} ms", unitcount, _newUnits, (DateTime.Now.Subtract(start)).TotalMilliseconds));
                             }
                             lConnection2.Close();
                         }
@@ -541,19 +541,21 @@ namespace NorviLin
             DateTime start = DateTime.Now;
             try
             {
-                MySqlConnection lConnection = new MySqlConnection(MyConString);
-                String commandAddressStr = 
-                    "INSERT into gateway_status (date_created,gateway_id,is_connected) values ('" 
-                    + DateTime.Now.ToUniversalTime().ToString("yyyy:MM:dd HH:mm:ss") + "'," 
-                    + "(select id from gateway where code=@code)," 
-                    + status + ")";
-                
-                MySqlCommand insertCommandAddress = new MySqlCommand(commandAddressStr, lConnection);
-                insertCommandAddress.Parameters.AddWithValue("@code", gatewayID);
+                using (MySqlConnection lConnection = new MySqlConnection(MyConString))
+                {
+                    String commandAddressStr = 
+                        "INSERT into gateway_status (date_created,gateway_id,is_connected) values ('" 
+                        + DateTime.Now.ToUniversalTime().ToString("yyyy:MM:dd HH:mm:ss") + "'," 
+                        + "(select id from gateway where code=@code)," 
+                        + status + ")";
+                    
+                    MySqlCommand insertCommandAddress = new MySqlCommand(commandAddressStr, lConnection);
+                    insertCommandAddress.Parameters.AddWithValue("@code", gatewayID);
 
-                lConnection.Open();
-                insertCommandAddress.ExecuteNonQuery();
-                lConnection.Close();
+                    lConnection.Open();
+                    insertCommandAddress.ExecuteNonQuery();
+                    lConnection.Close();
+                }
                 Utils.ConsWrite(DebugMSG_Type.DB, string.Format("GW Status inserted in {0} ms [DB]", DateTime.Now.Subtract(start).Milliseconds));
                 return true;
             }
@@ -671,13 +673,15 @@ namespace NorviLin
                     return false;
                 }
 
-                MySqlConnection connection = new MySqlConnection(MyConString);
-                String commandStr = "insert into text_message (message_content,unit_id,date_created,time_sent_or_received,message_type) values (@message," + unit_id + ",'" + DateTime.Now.ToUniversalTime().ToString("yyyy:MM:dd HH:mm:ss") + "','" + DateTime.Now.ToUniversalTime().ToString("yyyy:MM:dd HH:mm:ss") + "','IN')";
-                MySqlCommand insertCommand = new MySqlCommand(commandStr, connection);
-                insertCommand.Parameters.AddWithValue("@message", p_message);
-                connection.Open();
-                insertCommand.ExecuteNonQuery();
-                connection.Close();
+                using (MySqlConnection connection = new MySqlConnection(MyConString))
+                {
+                    String commandStr = "insert into text_message (message_content,unit_id,date_created,time_sent_or_received,message_type) values (@message," + unit_id + ",'" + DateTime.Now.ToUniversalTime().ToString("yyyy:MM:dd HH:mm:ss") + "','" + DateTime.Now.ToUniversalTime().ToString("yyyy:MM:dd HH:mm:ss") + "','IN')";
+                    MySqlCommand insertCommand = new MySqlCommand(commandStr, connection);
+                    insertCommand.Parameters.AddWithValue("@message", p_message);
+                    connection.Open();
+                    insertCommand.ExecuteNonQuery();
+                    connection.Close();
+                }
                 Utils.ConsWrite(DebugMSG_Type.DB, String.Format("SMS inserted in {0} ms [DB]", DateTime.Now.Subtract(start).Milliseconds));
                 return true;
             }
@@ -707,17 +711,19 @@ namespace NorviLin
             DateTime start = DateTime.Now;
             try
             {
-                MySqlConnection connection = new MySqlConnection(MyConString);
-                String commandStr = "update text_message set is_sent=1,time_sent_or_received='" +
-                    DateTime.Now.ToUniversalTime().ToString("yyyy:MM:dd HH:mm:ss") +
-                    "' where id=" + p_msg.DBmsg_id;
-                MySqlCommand sqlupdate = new MySqlCommand(commandStr, connection);
-                connection.Open();
-                sqlupdate.ExecuteNonQuery();
-                connection.Close();
+                using (MySqlConnection connection = new MySqlConnection(MyConString))
+                {
+                    String commandStr = "update text_message set is_sent=1,time_sent_or_received='" +
+                        DateTime.Now.ToUniversalTime().ToString("yyyy:MM:dd HH:mm:ss") +
+                        "' where id=" + p_msg.DBmsg_id;
+                    MySqlCommand sqlupdate = new MySqlCommand(commandStr, connection);
+                    connection.Open();
+                    sqlupdate.ExecuteNonQuery();
+                    connection.Close();
+                }
                 Utils.ConsWrite(DebugMSG_Type.DB, String.Format("SMS Confirmed in {0} ms [DB]", DateTime.Now.Subtract(start).Milliseconds));
             }
-            catch (Exception ex) { Exception ex2 = new Exception("Could not update SMS Confirm: " + ex.Message, ex); }
+            catch (Exception ex) { Utils.ConsWrite(DebugMSG_Type.always, "Could not update SMS Confirm: " + ex.ToString()); }
         }
         public void checkSMSinDB()
         {

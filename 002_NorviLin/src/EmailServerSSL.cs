@@ -76,15 +76,17 @@ namespace NorviLin
             int port = 0;
             if (int.TryParse(_port, out port))
             {
-                SmtpClient client = new SmtpClient();
-                client.Host = server;
-                client.Port = port; //may want communication to change, just for sending mail specifically.
-                NetworkCredential credentials = new NetworkCredential(user, pass);
-                client.Credentials = credentials;
+                using (SmtpClient client = new SmtpClient())
+                {
+                    client.Host = server;
+                    client.Port = port; //may want communication to change, just for sending mail specifically.
+                    NetworkCredential credentials = new NetworkCredential(user, pass);
+                    client.Credentials = credentials;
 
-                client.EnableSsl = enableSSL;
+                    client.EnableSsl = enableSSL;
 
-                client.Send(mailMessage);
+                    client.Send(mailMessage);
+                }
 
                 Console.WriteLine("------Sending email on " + server + " TO: " + mailMessage.To[0].ToString() + "--------------");
             }

@@ -101,6 +101,7 @@ namespace NorviLin
                 }
 
                 ProcessLogs(dirPath, logFileName, msgQueue);
+                ProcessLogs(dirPath, "error.log", msgQueue_Error);
 
                 Maintenace(dirPath, logFileName);
             }

@@ -26,7 +26,7 @@ namespace NorviLin
             catch (Exception err)
             {
                 cell.lat = null;
-                Console.WriteLine("Error decoding data: " + data);
+                Console.WriteLine("Error decoding data: " + string.Join(" ", data));
                 Console.WriteLine(err.ToString());
             }
         }
@@ -254,14 +254,14 @@ namespace NorviLin
                                 i = data[1] + 1;
                                 break;
                             case 0x38:
-                                result = data[i + 1];
+                                result = 0; // success, a token without a value
                                 break;
                             case 0x56:
                                 i++;
                                 break;
                         }
                     }//end of for loop for message processing.
-                    if (!errFound)
+                    if (!errFound && locTime != DateTime.MinValue)
                     {
                         cell.location_time = locTime;// attached to message                        
                     }
@@ -479,7 +479,7 @@ namespace NorviLin
                                 break;
                         }
                     }//end of for loop for message processing.
-                    if (!errFound)
+                    if (!errFound && locTime != DateTime.MinValue)
                     {
                         cell.location_time = locTime;// attached to message                        
                     }

@@ -6,7 +6,7 @@ namespace NorviLin
 {
     /// <summary>
     /// Gateway interfaces are those whose description contains MOTOTRBO or BLUETOOTH, compared
-    /// case-insensitively.
+    /// case-insensitively, and that support IPv4.
     /// </summary>
     public class RadioUtils
     {
@@ -25,7 +25,7 @@ namespace NorviLin
             {
                 foreach (System.Net.NetworkInformation.NetworkInterface n in netwInterface)
                 {
-                    if (n.Description.ToUpper().Contains("MOTOTRBO") || n.Description.ToUpper().Contains("BLUETOOTH"))
+                    if ((n.Description.ToUpper().Contains("MOTOTRBO") || n.Description.ToUpper().Contains("BLUETOOTH")) && n.Supports(System.Net.NetworkInformation.NetworkInterfaceComponent.IPv4))
                     {
                         GatewayID_IP gw = default(GatewayID_IP);
                         System.Net.NetworkInformation.IPInterfaceProperties iPInterfaceProperties = n.GetIPProperties();
@@ -118,7 +118,7 @@ namespace NorviLin
 
             foreach (System.Net.NetworkInformation.NetworkInterface n in fullList)
             {
-                if (n.Description.ToUpper().Contains("MOTOTRBO") || n.Description.ToUpper().Contains("BLUETOOTH"))
+                if ((n.Description.ToUpper().Contains("MOTOTRBO") || n.Description.ToUpper().Contains("BLUETOOTH")) && n.Supports(System.Net.NetworkInformation.NetworkInterfaceComponent.IPv4))
                 {
                     System.Net.NetworkInformation.IPInterfaceProperties ipInterfaceProperties = n.GetIPProperties();
                     string tempId = n.GetIPProperties().GetIPv4Properties().Index.ToString();

@@ -22,6 +22,8 @@ namespace NorviLin
             process.StartInfo.Arguments = args;
             process.StartInfo.UseShellExecute = false;
             process.Start();
+            process.WaitForExit();
+            process.Close();
         }
 
         /// <summary>
@@ -39,6 +41,7 @@ namespace NorviLin
             process.StartInfo.RedirectStandardOutput = true;
             process.Start();
             string abc = process.StandardOutput.ReadToEnd();
+            process.Close();
 
             char[] delimiters = new char[] { '\r', '\n' };
             string[] splitted ;
@@ -134,7 +137,8 @@ namespace NorviLin
             process.StartInfo.RedirectStandardOutput = true;
             process.Start();
             string abc = process.StandardOutput.ReadToEnd();
-            if (abc.Contains(radioIP))
+            process.Close();
+            if (abc.Contains(radioIP + " "))
             {
                 routeExist_b = true;
             }
@@ -161,6 +165,7 @@ namespace NorviLin
             process.Start();
 
             string abc = process.StandardOutput.ReadToEnd();
+            process.Close();
             routeTable = new RouteTableInfo();
             routeTable.time = DateTime.Now;
             routeTable.routeString = abc;
@@ -169,7 +174,7 @@ namespace NorviLin
             //If the substring between them consists of "255.255.255.255" and spaces, it is properly set. If not, delete both routes and set again. Repeater has been changed.
             if ((abc.Contains(radioIP + "  255.255.255.255    " + gwip)))
             {
-                string s1 = (abc.Substring(abc.IndexOf(radioIP)));
+                string s1 = (abc.Substring(abc.IndexOf(radioIP + " ")));
                 if (s1.Contains(gwip))
                 {
                     int index_gwip_first_occ_after_ip = s1.IndexOf(gwip);
@@ -213,6 +218,7 @@ namespace NorviLin
                     process1.StartInfo.RedirectStandardOutput = true;
                     process1.Start();
                     abc = process1.StandardOutput.ReadToEnd();
+                    process1.Close();
                     routeTable = new RouteTableInfo();
                     routeTable.time = DateTime.Now;
                     routeTable.routeString = abc;
@@ -228,6 +234,7 @@ namespace NorviLin
                 process1.StartInfo.RedirectStandardOutput = true;
                 process1.Start();
                 abc = process1.StandardOutput.ReadToEnd();
+                process1.Close();
                 routeTable = new RouteTableInfo();
                 routeTable.time = DateTime.Now;
                 routeTable.routeString = abc;
@@ -236,7 +243,7 @@ namespace NorviLin
             //If the substring between them consists of "255.255.255.255" and spaces, it is properly set. If not, delete both routes and set again. Repeater has been changed.
             if ((abc.Contains(radioIP + "  255.255.255.255    " + gwip)))
             {
-                string s1 = (abc.Substring(abc.IndexOf(radioIP)));
+                string s1 = (abc.Substring(abc.IndexOf(radioIP + " ")));
                 if (s1.Contains(gwip))
                 {
                     int index_gwip_first_occ_after_ip = s1.IndexOf(gwip);
@@ -265,13 +272,14 @@ namespace NorviLin
             process.StartInfo.RedirectStandardOutput = true;
             process.Start();
             string abc = process.StandardOutput.ReadToEnd();
+            process.Close();
         }
 
 
         public static string radioID2IP(string p_radioID)
         {
             Int64 radioID = System.Convert.ToInt64(p_radioID);
-            if (radioID > 16581375) //16 581 375
+            if (radioID > 16777215) //16 777 215
             {throw (new Exception("Radio ID out of range"));}
             byte IP_low = (byte)(radioID & 0xFF);
             byte IP_mid = (byte)((radioID & 0xFF00) >> 8);
@@ -303,6 +311,7 @@ namespace NorviLin
                 process.StartInfo.RedirectStandardOutput = true;
                 process.Start();
                 string abc = process.StandardOutput.ReadToEnd();
+                process.Close();
                 if (checkRouteTable(serial_IP) == false)
                 {
                     return;
@@ -327,6 +336,7 @@ namespace NorviLin
                 process.StartInfo.RedirectStandardOutput = true;
                 process.Start();
                 string abc = process.StandardOutput.ReadToEnd();
+                process.Close();
                 if (checkRouteTable(serial_IP) == false)
                 {
                     return;

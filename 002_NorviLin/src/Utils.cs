@@ -7,7 +7,7 @@ namespace NorviLin
         public static string ID2IP(string p_CAI, string p_radioIP)
         {
             UInt32 radioID = System.Convert.ToUInt32(p_radioIP);
-            if (radioID > 16581375) //16 581 375
+            if (radioID > 16777215) //16 777 215
             {
                 throw (new Exception("Radio ID out of range"));
             }
@@ -24,7 +24,7 @@ namespace NorviLin
         {
             byte[] addr = new byte[4];
             UInt32 radioID = System.Convert.ToUInt32(p_radioIP);
-            if (radioID > 16581375) //16 581 375
+            if (radioID > 16777215) //16 777 215
             {
                 throw (new Exception("Radio ID out of range"));
             }
