@@ -149,7 +149,7 @@ class Radio:
             log("<<< text ACK seq", data[4] & 0x1F)
             return
         seq = (data[4] & 0x1F) | ((data[5] & 0x60) if data[4] & 0x80 else 0)
-        text = bytes(b for b in data[6:] if b).decode("latin-1")
+        text = data[6:].decode("utf-16-le", "replace")
         log("<<< text [%s] seq %d" % (text, seq))
         if header & 0x40:
             self.send_later(self.sms, self.args.sms_port, bytes([0, 4, 0xBF, 0, 0x80 | (seq & 0x1F), seq & 0x60]), "text ACK seq %d" % seq)

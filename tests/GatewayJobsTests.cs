@@ -45,7 +45,13 @@ namespace GatewayTests
             geocoder = Local.StartAddressStandIn(18089, 18090);
             WebRequest.DefaultWebProxy = new WebProxy("http://127.0.0.1:18089");
 
+            // Another socket holds the location port as the gateway starts: it binds the port once it is free.
+            UdpClient holder = new UdpClient();
+            holder.Client.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, false);
+            holder.Client.Bind(new IPEndPoint(IPAddress.Any, TestRadio.LocPort));
             FormMain.StartGateway(delegate (string radio, string what) { lock (shown) shown.Add(radio + " " + what); });
+            System.Threading.Thread.Sleep(1000);
+            holder.Close();
             // At start every unit is asked again for triggered locations and gets its route.
             Assert.That(Local.Until(() => Routes().Contains("12.0.4.211  255.255.255.255    192.168.10.1"), 30), Routes());
         }
@@ -55,6 +61,9 @@ namespace GatewayTests
         {
             FormMain.StopGateway();
             geocoder.Kill();
+            // The location thread ends with the gateway, after the next datagram it receives.
+            using (UdpClient u = new UdpClient()) TestRadio.Send(u, TestRadio.LocPort, new byte[] { 0x0B, 0 });
+            Assert.That(MotoTRBO_GW.LocationThreadobj.Join(5000), "location thread ended");
         }
 
         string Routes()
@@ -147,6 +156,13 @@ namespace GatewayTests
                 Assert.That(plain, Is.Not.Null, "plain request");
                 Assert.That(plain[12], Is.EqualTo(30), "the unit's interval");
             }
+            // A radio that isn't this gateway's is stopped too, and not asked again.
+            using (TestRadio stranger = new TestRadio(999))
+            {
+                TestRadio.Send(stranger.Loc, TestRadio.LocPort, TestRadio.Answer(new byte[] { 0, 0, 0, 0xEE }, 11));
+                Assert.That(TestRadio.Receive(stranger.Loc, p => p[0] == 0x0F), Is.Not.Null, "stop request");
+                Assert.That(TestRadio.Receive(stranger.Loc, IsTriggeredRequest, 5), Is.Null, "no request after the stop");
+            }
         }
 
         [Test]
@@ -193,9 +209,9 @@ namespace GatewayTests
         {
             using (TestRadio radio = new TestRadio(1235))
             {
-                Local.Exec("insert into text_message (id, message_content, unit_id, date_created, message_type) values (50, 'to the radio', 2, UTC_TIMESTAMP(), 'OUT')");
+                Local.Exec("insert into text_message (id, message_content, unit_id, date_created, message_type) values (50, 'to the radio ăș', 2, UTC_TIMESTAMP(), 'OUT')");
                 byte[] text = TestRadio.Receive(radio.Sms, p => p[2] == 0xE0);
-                Assert.That(TestRadio.TextOf(text), Is.EqualTo("to the radio"));
+                Assert.That(TestRadio.TextOf(text), Is.EqualTo("to the radio ăș"));
                 System.Threading.Thread.Sleep(500); // a radio's ACK comes after the text has been sent, not within it
                 radio.SendTextAck((text[4] & 31) | (text[5] & 96));
                 Assert.That(Local.Until(() => Local.Count("select count(*) from text_message where id=50 and is_sent=1") == 1));
@@ -246,6 +262,13 @@ namespace GatewayTests
             }
         }
 
+        /// <summary>A mail as an entry of the mbox file that dovecot serves.</summary>
+        static string Mbox(string subject, string type, string body)
+        {
+            return "From sender@localhost Mon Dec 14 17:00:00 2026\nFrom: sender@localhost\nTo: gateway@localhost\nSubject: "
+                + subject + "\nContent-Type: " + type + "\n\n" + body + "\n\n";
+        }
+
         [Test]
         public void EmailBecomesTextAndTheAnswerIsMailedBack()
         {
@@ -258,6 +281,13 @@ namespace GatewayTests
                 Assert.That(TestRadio.TextOf(text), Is.EqualTo("hello"));
                 Assert.That(Local.Until(() => !Local.Mailbox("gateway").Contains("BODY[hello]")), "the mail leaves the mailbox");
                 Assert.That(Local.Mailbox("gateway"), Does.Contain("no body marker"));
+
+                // Mails that give no text, newer than a good one and so read before it, leave it be.
+                File.AppendAllText("/var/mail/gateway", Mbox("ID[1234]", "text/plain", "BODY[first]")
+                    + Mbox("ID[1234]", "text/plain", "ID[1234] BODY[subject id, text unclosed")
+                    + Mbox("body id", "text/plain", "ID[1234] BODY[text unclosed")
+                    + Mbox("ID[1234]", "application/octet-stream", "AAEC"));
+                Assert.That(TestRadio.Receive(radio.Sms, p => p[2] == 0xE0 && TestRadio.TextOf(p) == "first", 30), Is.Not.Null);
 
                 radio.SendText("got it", 5);
                 Assert.That(Local.Until(() => Local.Mailbox("sender").Contains("Subject: ID[1234]") && Local.Mailbox("sender").Contains("got it"), 30));

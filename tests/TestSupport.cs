@@ -170,9 +170,7 @@ namespace GatewayTests
 
         public static string TextOf(byte[] data)
         {
-            string text = "";
-            for (int i = 6; i < data.Length; i += 2) text += (char)data[i];
-            return text;
+            return System.Text.Encoding.Unicode.GetString(data, 6, data.Length - 6);
         }
 
         /// <summary>A location report (0x0D triggered, 0x07 poll answer): request id, time, point with radius, speed in m/s.</summary>

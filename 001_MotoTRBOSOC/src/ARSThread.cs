@@ -60,6 +60,7 @@ namespace MotoTRBO_SOC
                             }
                             else
                             {
+                                UdpClient newSock = null;
                                 try
                                 {
                                     IPAddress tmpIP = null;
@@ -68,7 +69,7 @@ namespace MotoTRBO_SOC
 
                                         String ip = tmpIP.ToString();
 
-                                        UdpClient newSock = new UdpClient(AddressFamily.InterNetwork);
+                                        newSock = new UdpClient(AddressFamily.InterNetwork);
 
                                         newSock.Client.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true);
                                         
@@ -79,8 +80,10 @@ namespace MotoTRBO_SOC
                                         //Start listening for a new message.
                                     }
                                 }
-                                catch (Exception)
+                                catch (Exception e)
                                 {
+                                    Utils.ConsWrite(DebugMSG_Type.EXCEPT, "ARS socket on " + address.Address + " not started: " + e.Message);
+                                    if (newSock != null) newSock.Close();
                                 }
 
                             }
@@ -132,15 +135,15 @@ namespace MotoTRBO_SOC
             IPEndPoint epServerInterface = (IPEndPoint)state[1];
 
 
-            //Complete the receive, and output the message to console.
-            //this message sink is triggered for all packets rcvd on each channel
-            Byte[] arsRecvBytes = sockServer.EndReceive(result, ref epRecieved);
-
-            Console.WriteLine("Message received from {0} to {1}", epRecieved, epServerInterface);
-
             //Make sure to parse the rcvd bytes on the same interface on which it was rcvd
             try
             {
+                //Complete the receive, and output the message to console.
+                //this message sink is triggered for all packets rcvd on each channel
+                Byte[] arsRecvBytes = sockServer.EndReceive(result, ref epRecieved);
+
+                Console.WriteLine("Message received from {0} to {1}", epRecieved, epServerInterface);
+
                 ParseReceivedBytes(arsRecvBytes, epRecieved, epServerInterface ,sockServer);
             }
             catch (Exception err)

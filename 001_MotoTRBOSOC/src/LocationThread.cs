@@ -94,6 +94,9 @@ namespace MotoTRBO_SOC
             catch (Exception e)
             {
                 Utils.ConsWrite(DebugMSG_Type.Location, "LocationThread handleConnection exception while creating udpClient: " + e.ToString());
+                // Not bound: the loop below binds the port again.
+                if (udpClient != null) udpClient.Close();
+                udpClient = null;
             }
 
 
@@ -103,7 +106,7 @@ namespace MotoTRBO_SOC
 
             while (MotoTRBO_GW.running)
             {
-                while (udpClient!=null)
+                while (udpClient!=null && MotoTRBO_GW.running)
                 {
                     try
                     {
@@ -146,13 +149,14 @@ namespace MotoTRBO_SOC
                                             SendTriggeredLocationSTOP(suid, REQ_ID);
                                             // On a separate thread this waits about 3 seconds (6 ×
                                             // 500 ms) after the stop, so the receive loop is not
-                                            // blocked. It stops waiting early on shutdown.
+                                            // blocked. It stops waiting early on shutdown. A radio
+                                            // missing from ht_SUInfo gets no new request.
                                             Thread resend = new Thread(new ThreadStart(delegate
                                             {
                                                 int i = 0;
                                                 while (MotoTRBO_GW.running && i++ < 6) Thread.Sleep(500);
 
-                                                if (SendPlainTriggeredLocationRequest(suid, ((SUinfo)SN_Queues.ht_SUInfo[suid]).repInterval))
+                                                if (SN_Queues.ht_SUInfo[suid] != null && SendPlainTriggeredLocationRequest(suid, ((SUinfo)SN_Queues.ht_SUInfo[suid]).repInterval))
                                                     if (OnTriggeredLocationRequest != null) OnTriggeredLocationRequest(suid, ((SUinfo)SN_Queues.ht_SUInfo[suid]).repInterval);
                                             }));
                                             resend.Start();
@@ -197,7 +201,7 @@ namespace MotoTRBO_SOC
                                         if (locdec.cell.triggered)
                                         {
                                             Utils.ConsWrite(DebugMSG_Type.Location, String.Format("»»» Position [{0:0.0000},{1:0.0000}] from {2}",
-                                                            Math.Round(Double.Parse(locdec.cell.lat), 4), Math.Round(Double.Parse(locdec.cell.lng), 4), locdec.cell.suid));
+                                                            Math.Round(locdec.cell.d_lat, 4), Math.Round(locdec.cell.d_lng, 4), locdec.cell.suid));
                                             // Triggered reports go straight to storage. No pending
                                             // request needs to be matched.
                                             SN_Queues.DBQueueLocation.PostItem(locdec.cell);
@@ -206,7 +210,7 @@ namespace MotoTRBO_SOC
                                         {
                                             // For Poll Requests
                                             Utils.ConsWrite(DebugMSG_Type.Location, String.Format("»»» Poll Res [{0:0.0000},{1:0.0000}] from {2} [{3}]",
-                                                Math.Round(Double.Parse(locdec.cell.lat), 4), Math.Round(Double.Parse(locdec.cell.lng), 4), locdec.cell.suid, locdec.cell.seq_ID));
+                                                Math.Round(locdec.cell.d_lat, 4), Math.Round(locdec.cell.d_lng, 4), locdec.cell.suid, locdec.cell.seq_ID));
 
 
                                             try
@@ -277,11 +281,22 @@ namespace MotoTRBO_SOC
                     }
 
                 }
-                // Socket Exception: try to reestablish the port
-                udpClient = new UdpClient();
-                udpClient.Client.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true);
-                udpClient.Client.Bind(new IPEndPoint(IPAddress.Any, port));
-                udpClient.Client.ReceiveTimeout = 200000000;                
+                // No bound socket: bind the port again, once a second while that fails.
+                if (!MotoTRBO_GW.running) break;
+                try
+                {
+                    udpClient = new UdpClient();
+                    udpClient.Client.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true);
+                    udpClient.Client.Bind(new IPEndPoint(IPAddress.Any, port));
+                    udpClient.Client.ReceiveTimeout = 200000000;                
+                }
+                catch (Exception e)
+                {
+                    Utils.ConsWrite(DebugMSG_Type.Location, "LocationThread could not bind port " + port + ": " + e.Message);
+                    if (udpClient != null) udpClient.Close();
+                    udpClient = null;
+                    Thread.Sleep(1000);
+                }
             }
 
             Utils.ConsWrite(DebugMSG_Type.Location, "##### LocationThread ENDED #########\n");

@@ -136,7 +136,8 @@ namespace MotoTRBO_SOC
 
             
             
-            if (message != null)
+            // A message without a text part has no id and text to give.
+            if (message != null && message.MessageBody.Count > 0)
             {
                 Utils.ConsWrite(DebugMSG_Type.Email_ARS, "-----------------------------------------------------------------");
                 Utils.ConsWrite(DebugMSG_Type.Email_ARS, "From: " + message.FromEmail);
@@ -201,7 +202,7 @@ namespace MotoTRBO_SOC
         string strCompareVar = subj.ToUpper();
         // get id
             // first check subject
-        if ( strCompareVar.Contains("ID[") && subj.Contains("]"))
+        if ( strCompareVar.Contains("ID[") && strCompareVar.IndexOf("]", strCompareVar.IndexOf("ID[")) > 0)
         {
 
             email.id = strCompareVar;
@@ -217,7 +218,7 @@ namespace MotoTRBO_SOC
         if (email.id.Length > 0 )
         {
             strCompareVar = body.ToUpper();
-            if (strCompareVar.Contains("BODY[") && body.Contains("]"))
+            if (strCompareVar.Contains("BODY[") && strCompareVar.IndexOf("]", strCompareVar.IndexOf("BODY[")) > 0)
             {
                 email.text = body;
                 email.text = email.text.Remove(0, strCompareVar.IndexOf("BODY[") + 5);
@@ -233,7 +234,7 @@ namespace MotoTRBO_SOC
         {
              //ID[55796]....Body[message]
             strCompareVar = body.ToUpper();
-            if (strCompareVar.Contains("ID[") && strCompareVar.Contains("]"))
+            if (strCompareVar.Contains("ID[") && strCompareVar.IndexOf("]", strCompareVar.IndexOf("ID[")) > 0)
             {
 
                 // Here the id is cut from the original body, not the upper-cased copy, so its case
@@ -248,7 +249,7 @@ namespace MotoTRBO_SOC
             if (email.id.Length >0)
             {
                 strCompareVar = body.ToUpper();
-                if (strCompareVar.Contains("BODY[") && strCompareVar.Contains("]"))
+                if (strCompareVar.Contains("BODY[") && strCompareVar.IndexOf("]", strCompareVar.IndexOf("BODY[")) > 0)
                 {
                     email.text = body;
                     email.text = email.text.Remove(0, strCompareVar.IndexOf("BODY[") + 5);
@@ -285,15 +286,17 @@ namespace MotoTRBO_SOC
         
         if (res)
         {
-                SmtpClient smtpClient = new SmtpClient();
-                smtpClient.Host = server;
-                smtpClient.Port = port;
+                using (SmtpClient smtpClient = new SmtpClient())
+                {
+                    smtpClient.Host = server;
+                    smtpClient.Port = port;
 
-                NetworkCredential NetworkCred = new NetworkCredential(user, pass);
-                smtpClient.Credentials = NetworkCred;
-                smtpClient.EnableSsl = enableSSL;
+                    NetworkCredential NetworkCred = new NetworkCredential(user, pass);
+                    smtpClient.Credentials = NetworkCred;
+                    smtpClient.EnableSsl = enableSSL;
 
-                smtpClient.Send(mailMessage);
+                    smtpClient.Send(mailMessage);
+                }
                 
                 Utils.ConsWrite(DebugMSG_Type.Email_ARS, "------Sending email on " + server + " TO: " + mailMessage.To[0].ToString() + "--------------" );
         }

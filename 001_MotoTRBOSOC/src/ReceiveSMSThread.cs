@@ -62,16 +62,20 @@ namespace MotoTRBO_SOC
                         {
                             int rem = -1, idx = 0;
 
+                            // The ACK confirms one message: the last one sent with its number.
                             foreach (SMSmsg m in SN_Queues.waitConfSMSList)
                             {
                                 if (m.seq_no == p.seq_no)
                                 {
                                     rem = idx;
-                                    SN_Queues.confSMSQueue.PostItem(m);
                                 }
                                 idx++;
                             }
-                            if (rem > -1) SN_Queues.waitConfSMSList.RemoveAt(rem);
+                            if (rem > -1)
+                            {
+                                SN_Queues.confSMSQueue.PostItem((SMSmsg)SN_Queues.waitConfSMSList[rem]);
+                                SN_Queues.waitConfSMSList.RemoveAt(rem);
+                            }
                         }
                     }
                     else

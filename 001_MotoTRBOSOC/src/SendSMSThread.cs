@@ -46,9 +46,8 @@ namespace MotoTRBO_SOC
                     // empty queue.
                     SMSmsg cur_msg = SN_Queues.sendSMSQueue.GetItem(-1);
 
-                    SendSMSmsg (cur_msg);
-
-                    if (cur_msg.req_conf)
+                    // Only a message that went out waits for its confirmation.
+                    if (SendSMSmsg (cur_msg) && cur_msg.req_conf)
                     {
                         lockTaken = false;
                         try
@@ -175,9 +174,9 @@ namespace MotoTRBO_SOC
             // send the sms message (in unicode)
             for (int i = 0; i < len; i++)
             {
-                // Only the low byte of each character is kept, followed by a zero byte.
+                // Each character takes two bytes, the low byte first.
                 ret[6 + i * 2] = (byte)msg_body[i];
-                ret[6 + i * 2 + 1] = (byte)0;
+                ret[6 + i * 2 + 1] = (byte)(msg_body[i] >> 8);
             }
 
             // update the sms id
