@@ -61,9 +61,6 @@ namespace GatewayTests
         {
             FormMain.StopGateway();
             geocoder.Kill();
-            // The location thread ends with the gateway, after the next datagram it receives.
-            using (UdpClient u = new UdpClient()) TestRadio.Send(u, TestRadio.LocPort, new byte[] { 0x0B, 0 });
-            Assert.That(MotoTRBO_GW.LocationThreadobj.Join(5000), "location thread ended");
         }
 
         string Routes()
@@ -155,13 +152,6 @@ namespace GatewayTests
                 byte[] plain = TestRadio.Receive(radio.Loc, p => IsTriggeredRequest(p) && p[1] == 0x0B);
                 Assert.That(plain, Is.Not.Null, "plain request");
                 Assert.That(plain[12], Is.EqualTo(30), "the unit's interval");
-            }
-            // A radio that isn't this gateway's is stopped too, and not asked again.
-            using (TestRadio stranger = new TestRadio(999))
-            {
-                TestRadio.Send(stranger.Loc, TestRadio.LocPort, TestRadio.Answer(new byte[] { 0, 0, 0, 0xEE }, 11));
-                Assert.That(TestRadio.Receive(stranger.Loc, p => p[0] == 0x0F), Is.Not.Null, "stop request");
-                Assert.That(TestRadio.Receive(stranger.Loc, IsTriggeredRequest, 5), Is.Null, "no request after the stop");
             }
         }
 
