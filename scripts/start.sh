@@ -6,8 +6,8 @@
 set -e
 repo="$(cd "$(dirname "$0")/.." && pwd)"
 "$repo/scripts/setup-radionet.sh"
-dotnet build -v q "$repo/001_MotoTRBOSOC/MotoTRBO_SOC.csproj" >/dev/null
-cd "$repo/001_MotoTRBOSOC/bin/Debug/net48"
+dotnet build -v q "$repo/MotoTRBO_SOC/MotoTRBO_SOC.csproj" >/dev/null
+cd "$repo/MotoTRBO_SOC/bin/Debug/net48"
 if [ -z "$DISPLAY" ]; then
   (Xvfb :99 -screen 0 1280x800x24 >/dev/null 2>&1 &)
   sleep 1

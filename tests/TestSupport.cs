@@ -27,7 +27,7 @@ namespace GatewayTests
             string tables = "";
             foreach (object table in Rows("select table_name from information_schema.tables where table_schema='norritor301'"))
                 tables += "TRUNCATE TABLE `" + table + "`; ";
-            Exec(tables + File.ReadAllText(Path.Combine(Repo, "001_MotoTRBOSOC/db/local_data.sql")));
+            Exec(tables + File.ReadAllText(Path.Combine(Repo, "MotoTRBO_SOC/db/local_data.sql")));
             foreach (string box in new[] { "gateway", "sender" })
                 if (File.Exists("/var/mail/" + box)) File.WriteAllText("/var/mail/" + box, "");
         }
