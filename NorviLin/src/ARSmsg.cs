@@ -5,4 +5,12 @@ namespace NorviLin
         public string SUID;
         public string status;
     }
+
+    public class ArsMSG
+    {
+        public string suid;
+        public string msg;
+        public string imei;
+        public string gatewayID;
+    }
 }
