@@ -370,7 +370,7 @@ namespace MotoTRBO_SOC
 
                     //SEND POLLING MESSAGE
                     MotoTRBOcmdMsg GPSmsg = new MotoTRBOcmdMsg();
-                    GPSmsg.m_cmd = 1;
+                    GPSmsg.m_cmd = (int)MotoTRBOcmd.SET_REPORT_INTERVAL;
                     GPSmsg.m_suid = SUID;
                     GPSmsg.m_payload = rep_interval.ToString();
 

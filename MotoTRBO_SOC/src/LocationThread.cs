@@ -59,7 +59,7 @@ namespace MotoTRBO_SOC
                     // commands arrive.
                     MotoTRBOcmdMsg cur_msg = SN_Queues.locationQueue.GetItem(100);
                     if (cur_msg == null) continue;
-                    if (cur_msg.m_cmd == TestCmd.REQUEST_POS)
+                    if (cur_msg.m_cmd == (int)MotoTRBOcmd.SEND_POLL)
                     {
                         ProcessCommand(cur_msg);
                         // The 5-second pause gives the radio time to answer before the next poll
@@ -534,7 +534,7 @@ namespace MotoTRBO_SOC
                 p_msg.m_seqID = reqID_send;
                 p_msg.m_time = DateTime.Now;
 
-                if (p_msg.m_cmd == TestCmd.REQUEST_POS)
+                if (p_msg.m_cmd == (int)MotoTRBOcmd.SEND_POLL)
                 {
                     SendPollRequest(p_msg.m_suid, reqID_send);
                     lock (SN_Queues.ht_pendingMsg.SyncRoot) SN_Queues.ht_pendingMsg[reqID_send] = p_msg;
@@ -590,13 +590,5 @@ namespace MotoTRBO_SOC
         {
             return (udpClient == null) ? false : true;
         }
-    }
-
-    /// <summary>
-    /// Commands that pollRequestHandler carries out (the m_cmd values of MotoTRBOcmdMsg).
-    /// </summary>
-    public static class TestCmd
-    {
-        public const int REQUEST_POS = (int)MotoTRBOcmd.SEND_POLL;
     }
 }

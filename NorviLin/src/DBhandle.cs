@@ -894,7 +894,7 @@ namespace NorviLin
                                 {
                                     SN_Queues.ht_POLL_List.Add(tmp_msg.DBid, tmp_msg);
                                     MotoTRBOcmdMsg cmdMsg = new MotoTRBOcmdMsg();
-                                    cmdMsg.m_cmd = 3;
+                                    cmdMsg.m_cmd = (int)MotoTRBOcmd.SEND_POLL;
                                     cmdMsg.m_suid = tmp_msg.suid;
                                     cmdMsg.m_payload = "" + tmp_msg.DBid;
 
@@ -953,7 +953,7 @@ namespace NorviLin
                                 {
                                     SN_Queues.ht_POLL_List.Add(tmp_msg.DBid, tmp_msg);
                                     MotoTRBOcmdMsg cmdMsg = new MotoTRBOcmdMsg();
-                                    cmdMsg.m_cmd = 3;
+                                    cmdMsg.m_cmd = (int)MotoTRBOcmd.SEND_POLL;
                                     cmdMsg.m_suid = tmp_msg.suid;
                                     cmdMsg.m_payload = "" + tmp_msg.DBid;
 
