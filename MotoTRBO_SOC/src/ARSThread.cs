@@ -423,7 +423,7 @@ namespace MotoTRBO_SOC
                         String SUID = (String)p.Key;
                         SUinfo info = (SUinfo)p.Value;
                         Console.WriteLine("    {0,-17}{1}", p.Key, p.Value);
-                        LocationThread.SendTriggeredLocationSTOP(info.suid, 238);
+                        LocationThread.SendTriggeredLocationSTOP(info.suid, LocationThread.REQ_ID);
                         Int32 j = 0;
                         while (MotoTRBO_GW.running && j++ < 6) Thread.Sleep(500);
                         if (LocationThread.SendTriggeredLocationRequest(info.suid, ((SUinfo)SN_Queues.ht_SUInfo[info.suid]).repInterval))

@@ -125,9 +125,9 @@ namespace MotoTRBO_SOC
 
                             switch (locdec.result)
                             { 
-                                case 10:
+                                case (byte)Result_Codes_ENUM.SYNTAX_ERROR:
                                     break;
-                                case 11:
+                                case (byte)Result_Codes_ENUM.PROTOCOL_ELEMENT_NOT_SUPPORTED:
                                     // The radio rejected a protocol element. The request is
                                     // stopped and sent again in a form the radio may accept.
                                     Utils.ConsWrite(DebugMSG_Type.Location, "PROTOCOL_ELEMENT_NOT_SUPPORTED " + (locdec.cell.isCSBK ? " [CSBK]" : "[LEV_OF_CONFIDENCE]"));
@@ -169,9 +169,9 @@ namespace MotoTRBO_SOC
                        
                                     break;
                                     // Redundant cases below: leaved here to try them on field
-                                case 0:  // GPS Information Response 36
-                                case 16:
-                                case 15:  // GPS Information Response + Additional Data 37
+                                case (byte)Result_Codes_ENUM.SUCCESS:  // GPS Information Response 36
+                                case (byte)Result_Codes_ENUM.QUERY_INFO_NOT_CURRENTLY_ATTAINABLE:
+                                case (byte)Result_Codes_ENUM.QUERY_INFO_NOT_ATTAINABLE:  // GPS Information Response + Additional Data 37
                                     // Reports without a latitude are ignored.
                                     if (locdec.cell.lat != null)
                                     {
