@@ -118,10 +118,10 @@ namespace NorviLin
 
             switch (data[0])
             {
-                case 0x0B:
-                case 0x11:
+                case (byte)Document_Identifiers_ENUM.Triggered_Location_Answer_NoCDT:
+                case (byte)Document_Identifiers_ENUM.Triggered_Location_Stop_Answer_NoCDT:
                     //Stopping client request ACK / Triggered Location Request ACK
-                    if (data[0] == 0x11)
+                    if (data[0] == (byte)Document_Identifiers_ENUM.Triggered_Location_Stop_Answer_NoCDT)
                         Utils.ConsWrite(DebugMSG_Type.always, Document_Identifiers_ENUM.Triggered_Location_Stop_Answer_NoCDT.ToString());
                     else
                         Utils.ConsWrite(DebugMSG_Type.always, Document_Identifiers_ENUM.Triggered_Location_Answer_NoCDT.ToString());
@@ -132,7 +132,7 @@ namespace NorviLin
                     {
                         switch (data[i])
                         {
-                            case 0x22:
+                            case (byte)Common_Element_Tokens_ENUM.request_id:
                                 len = data[i + 1];
                                 if (len == 3)
                                     cell.isCSBK = true;
@@ -142,8 +142,8 @@ namespace NorviLin
                                 i = i + 1 + len;
 
                                 break;
-                            case 0x37:
-                            case 0x39:
+                            case (byte)Report_Messages_Tokens_ENUM.result:
+                            case (byte)Report_Messages_Tokens_ENUM.result2:
                                 //Triggered Location Response Result
                                 Console.WriteLine("Result: " + Byte2String(data, i + 1, 1));
                                 if (data[i + 1] != 0)
@@ -153,17 +153,17 @@ namespace NorviLin
                                 }
                                 i = data[1] + 1;//done with packet
                                 break;
-                            case 0x38:
+                            case (byte)Report_Messages_Tokens_ENUM.result1:
                                 // success
                                 break;
                         }//end switch
                     }
                     break;
 
-                case 0x7:
-                case 0xd:
+                case (byte)Document_Identifiers_ENUM.Immediate_Location_Report_NoCDT:
+                case (byte)Document_Identifiers_ENUM.Triggered_Location_Report_NoCDT:
                     //location packet only from smart sender, decode appropriately.
-                    if (data[0] == 0x0d)
+                    if (data[0] == (byte)Document_Identifiers_ENUM.Triggered_Location_Report_NoCDT)
                     {
                         cell.triggered = true;
                         //packet is from triggered location probably.  have to include flag for this.
@@ -175,7 +175,7 @@ namespace NorviLin
                     {
                         switch (data[i])
                         {
-                            case 0x22:
+                            case (byte)Common_Element_Tokens_ENUM.request_id:
                                 len = data[i + 1];
                                 if (len == 3)
                                     cell.isCSBK = true;
@@ -185,13 +185,13 @@ namespace NorviLin
                                 cell.seqID = Byte2Int64(data, i + 2, len);
                                 i = i + 1 + len;
                                 break;
-                            case 0x34:
-                            case 0x35:
+                            case (byte)Report_Messages_Tokens_ENUM.info_time:
+                            case (byte)Report_Messages_Tokens_ENUM.info_time1:
                                 locTime = ProcessTime(data, i + 1, 5);
                                 Console.WriteLine(Report_Messages_Tokens_ENUM.info_time + ": " + Byte2String(data, i + 1, 5) + " =" + locTime.ToString());
                                 i += 5;
                                 break;
-                            case 0x51:
+                            case (byte)Report_Messages_Tokens_ENUM.circle_2d:
                                 cell.lat = ProcessLat(data, i + 1, 4).ToString();
                                 cell.lng = ProcessLng(data, i + 1 + 4, 4).ToString();
                                 if (locTime == DateTime.MinValue)
@@ -200,8 +200,8 @@ namespace NorviLin
                                 cell.radius = ProcessUFloat2B(data, i + 1 + 8);
                                 i += 10;
                                 break;
-                            case 0x54:
-                            case 0x55:
+                            case (byte)Report_Messages_Tokens_ENUM.circle_3d:
+                            case (byte)Report_Messages_Tokens_ENUM.circle_3d1:
                                 cell.lat = ProcessLat(data, i + 1, 4).ToString();
                                 cell.lng = ProcessLng(data, i + 1 + 4, 4).ToString();
                                 if (locTime == DateTime.MinValue)
@@ -211,27 +211,27 @@ namespace NorviLin
                                 cell.altitude_accuracy = (int)ProcessUFloat2B(data, i + 1 + 13);//7 bits + 8 = 15
                                 i += 15;
                                 break;
-                            case 0x66:
+                            case (byte)Report_Messages_Tokens_ENUM.point_2d:
                                 cell.lat = ProcessLat(data, i + 1, 4).ToString();
                                 cell.lng = ProcessLng(data, i + 1 + 4, 4).ToString();
                                 if (locTime == DateTime.MinValue)
                                     cell.location_time = DateTime.Now.ToUniversalTime();
                                 i += 8;
                                 break;
-                            case 0x70:
+                            case (byte)Report_Messages_Tokens_ENUM.speed_vrt:
                                 cell.spd_v = Math.Round(ProcessUFloat2B(data, i + 1) * 3.6).ToString();
                                 i += 2;
                                 break;
-                            case 0x6C:
+                            case (byte)Report_Messages_Tokens_ENUM.speed_hor:
                                 cell.spd = Math.Round(ProcessUFloat2B(data, i + 1) * 3.6).ToString();
                                 i += 2;
                                 break;
-                            case 0x65:
+                            case (byte)Report_Messages_Tokens_ENUM.lev_conf:
                                 cell.level_confidence = data[i + 1];
                                 i++;
                                 break;
-                            case 0x37:
-                            case 0x39:
+                            case (byte)Report_Messages_Tokens_ENUM.result:
+                            case (byte)Report_Messages_Tokens_ENUM.result2:
                                 //Found Position info - or error info
                                 if (cell.lat.Length > 0)
                                     break;// already found location.
@@ -239,7 +239,7 @@ namespace NorviLin
                                 if (data[i + 1] != 0)
                                 {
                                     result = data[i + 1]; // found result and it is not success
-                                    if ((data[i + 1] == 0x0f) || (data[i + 1] == 0x10))
+                                    if ((data[i + 1] == (byte)Result_Codes_ENUM.QUERY_INFO_NOT_ATTAINABLE) || (data[i + 1] == (byte)Result_Codes_ENUM.QUERY_INFO_NOT_CURRENTLY_ATTAINABLE))
                                     {
                                         cell.lat = "0"; //new location info but not error that needs resend
                                         cell.lng = "0";
@@ -253,10 +253,10 @@ namespace NorviLin
                                 }
                                 i = data[1] + 1;
                                 break;
-                            case 0x38:
+                            case (byte)Report_Messages_Tokens_ENUM.result1:
                                 result = 0; // success, a token without a value
                                 break;
-                            case 0x56:
+                            case (byte)Report_Messages_Tokens_ENUM.direction_hor:
                                 i++;
                                 break;
                         }
@@ -319,10 +319,10 @@ namespace NorviLin
 
             switch (data[0])
             {
-                case 0x0B:
-                case 0x11:
+                case (byte)Document_Identifiers_ENUM.Triggered_Location_Answer_NoCDT:
+                case (byte)Document_Identifiers_ENUM.Triggered_Location_Stop_Answer_NoCDT:
                     //Stopping client request ACK / Triggered Location Request ACK
-                    if (data[0] == 0x11)
+                    if (data[0] == (byte)Document_Identifiers_ENUM.Triggered_Location_Stop_Answer_NoCDT)
                         Console.WriteLine(Document_Identifiers_ENUM.Triggered_Location_Stop_Answer_NoCDT);
                     else
                         Console.WriteLine(Document_Identifiers_ENUM.Triggered_Location_Answer_NoCDT);
@@ -332,7 +332,7 @@ namespace NorviLin
                     {
                         switch (data[i])
                         {
-                            case 0x22:
+                            case (byte)Common_Element_Tokens_ENUM.request_id:
                                 len = data[i + 1];
                                 if (len == 3)
                                     cell.isCSBK = true;
@@ -342,8 +342,8 @@ namespace NorviLin
                                 i = i + 1 + len;
 
                                 break;
-                            case 0x37:
-                            case 0x39:
+                            case (byte)Report_Messages_Tokens_ENUM.result:
+                            case (byte)Report_Messages_Tokens_ENUM.result2:
                                 //Triggered Location Response Result
                                 Console.WriteLine("Result: " + Byte2String(data, i + 1, 1));
                                 result = data[i + 1]; // found result and it is not success
@@ -353,11 +353,11 @@ namespace NorviLin
                                 }
                                 i = data[1] + 1;//done with packet
                                 break;
-                            case 0x38:
+                            case (byte)Report_Messages_Tokens_ENUM.result1:
                                 // success
                                 Console.WriteLine("Result: OK");
                                 break;
-                            case 0x26:
+                            case (byte)Report_Messages_Tokens_ENUM.SU_IPv4:
                                 radioID = ProcessSU_ID(data, i + 1).ToString();
                                 i += 4;
                                 break;
@@ -365,10 +365,10 @@ namespace NorviLin
                     }
                     break;
 
-                case 0x7:
-                case 0xd:
+                case (byte)Document_Identifiers_ENUM.Immediate_Location_Report_NoCDT:
+                case (byte)Document_Identifiers_ENUM.Triggered_Location_Report_NoCDT:
                     //location packet only from smart sender, decode appropriately.
-                    if (data[0] == 0x0d)
+                    if (data[0] == (byte)Document_Identifiers_ENUM.Triggered_Location_Report_NoCDT)
                     {
                         cell.triggered = true;
                         //packet is from triggered location probably.  have to include flag for this.
@@ -380,7 +380,7 @@ namespace NorviLin
                     {
                         switch (data[i])
                         {
-                            case 0x22:
+                            case (byte)Common_Element_Tokens_ENUM.request_id:
                                 len = data[i + 1];
                                 if (len == 3)
                                     cell.isCSBK = true;
@@ -390,13 +390,13 @@ namespace NorviLin
                                 cell.seqID = Byte2Int64(data, i + 2, len);
                                 i = i + 1 + len;
                                 break;
-                            case 0x34:
-                            case 0x35:
+                            case (byte)Report_Messages_Tokens_ENUM.info_time:
+                            case (byte)Report_Messages_Tokens_ENUM.info_time1:
                                 locTime = ProcessTime(data, i + 1, 5);
                                 Console.WriteLine(Report_Messages_Tokens_ENUM.info_time + ": " + Byte2String(data, i + 1, 5) + " =" + locTime.ToString());
                                 i += 5;
                                 break;
-                            case 0x51:
+                            case (byte)Report_Messages_Tokens_ENUM.circle_2d:
                                 cell.lat = ProcessLat(data, i + 1, 4).ToString();
                                 cell.lng = ProcessLng(data, i + 1 + 4, 4).ToString();
                                 if (locTime == DateTime.MinValue)
@@ -406,8 +406,8 @@ namespace NorviLin
                                 cell.altitude_accuracy = (int)ProcessUFloat2B(data, i + 1 + 12);
                                 i += 10;
                                 break;
-                            case 0x54:
-                            case 0x55:
+                            case (byte)Report_Messages_Tokens_ENUM.circle_3d:
+                            case (byte)Report_Messages_Tokens_ENUM.circle_3d1:
                                 cell.lat = ProcessLat(data, i + 1, 4).ToString();
                                 cell.lng = ProcessLng(data, i + 1 + 4, 4).ToString();
                                 if (locTime == DateTime.MinValue)
@@ -417,30 +417,30 @@ namespace NorviLin
                                 cell.altitude_accuracy = (int)ProcessUFloat2B(data, i + 1 + 12);
                                 i += 15;
                                 break;
-                            case 0x66:
+                            case (byte)Report_Messages_Tokens_ENUM.point_2d:
                                 cell.lat = ProcessLat(data, i + 1, 4).ToString();
                                 cell.lng = ProcessLng(data, i + 1 + 4, 4).ToString();
                                 if (locTime == DateTime.MinValue)
                                     cell.location_time = DateTime.Now.ToUniversalTime();
                                 i += 8;
                                 break;
-                            case 0x70:
+                            case (byte)Report_Messages_Tokens_ENUM.speed_vrt:
                                 cell.spd_v = (data[i + 1] * 3.6).ToString();
                                 Console.WriteLine(Report_Messages_Tokens_ENUM.speed_vrt + ": " + Byte2String(data, i + 1, 2) + " =" + cell.spd_v);
                                 i += 2;
                                 break;
-                            case 0x6C:
+                            case (byte)Report_Messages_Tokens_ENUM.speed_hor:
                                 cell.spd = Math.Round(ProcessUFloat2B(data, i + 1) * 3.6).ToString();
                                 Console.WriteLine(Report_Messages_Tokens_ENUM.speed_hor + ": " + Byte2String(data, i + 1, 2) + " =" + cell.spd);
                                 i += 2;
                                 break;
-                            case 0x65:
+                            case (byte)Report_Messages_Tokens_ENUM.lev_conf:
                                 cell.level_confidence = (int)Math.Round(ProcessUFloat2B(data, i + 1));
                                 Console.WriteLine(Report_Messages_Tokens_ENUM.lev_conf + ": " + Byte2String(data, i + 1, 2) + " =" + cell.level_confidence);
                                 i += 2;
                                 break;
-                            case 0x37:
-                            case 0x39:
+                            case (byte)Report_Messages_Tokens_ENUM.result:
+                            case (byte)Report_Messages_Tokens_ENUM.result2:
                                 //Found Position info - or error info
                                 if (cell.lat.Length > 0)
                                     break;// already found location.
@@ -448,7 +448,7 @@ namespace NorviLin
                                 if (data[i + 1] != 0)
                                 {
                                     result = data[i + 1]; // found result and it is not success
-                                    if (data[i + 1] == 0x0f)
+                                    if (data[i + 1] == (byte)Result_Codes_ENUM.QUERY_INFO_NOT_ATTAINABLE)
                                     {
                                         cell.lat = "0"; //new location info but not error that needs resend
                                         cell.lng = "0";
@@ -466,11 +466,11 @@ namespace NorviLin
                                 }
                                 i = data[1] + 1;
                                 break;
-                            case 0x38:
+                            case (byte)Report_Messages_Tokens_ENUM.result1:
                                 //success
                                 Console.WriteLine("Result: OK");
                                 break;
-                            case 0x26:
+                            case (byte)Report_Messages_Tokens_ENUM.SU_IPv4:
                                 radioID = ProcessSU_ID(data, i + 1).ToString();
                                 i += 4;
                                 break;
