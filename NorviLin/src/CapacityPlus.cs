@@ -105,11 +105,11 @@ namespace NorviLin
                         GatewayID_IP tempGwID = new GatewayID_IP();
                         IPInterfaceProperties adapterProperties = ni.GetIPProperties();
                         tempGwID.ID = ni.GetIPProperties().GetIPv4Properties().Index.ToString();                        
-                        IPAddressCollection dnsServers = adapterProperties.DhcpServerAddresses;
-                        foreach (IPAddress dns in dnsServers)
+                        IPAddressCollection dhcpServers = adapterProperties.DhcpServerAddresses;
+                        foreach (IPAddress dhcpServer in dhcpServers)
                         {
                             //this is remote route
-                            tempGwID.remoteIP = dns.ToString();                                
+                            tempGwID.remoteIP = dhcpServer.ToString();                                
                         }                            
 
                         foreach (UnicastIPAddressInformation uni in adapterProperties.UnicastAddresses)

@@ -34,17 +34,17 @@ namespace NorviLin
                         System.Net.NetworkInformation.IPAddressCollection dhcpserveraddress = iPInterfaceProperties.DhcpServerAddresses;
                         if (dhcpserveraddress.Count > 0)
                         {
-                            foreach (System.Net.IPAddress me in dhcpserveraddress)
+                            foreach (System.Net.IPAddress dhcpServer in dhcpserveraddress)
                             {
-                                gw.remoteIP = me.ToString();
+                                gw.remoteIP = dhcpServer.ToString();
                             }
                         }
 
-                        foreach (System.Net.NetworkInformation.UnicastIPAddressInformation y in iPInterfaceProperties.UnicastAddresses)
+                        foreach (System.Net.NetworkInformation.UnicastIPAddressInformation unicastAddress in iPInterfaceProperties.UnicastAddresses)
                         {
-                            if (y.Address.ToString().StartsWith("192."))
+                            if (unicastAddress.Address.ToString().StartsWith("192."))
                             {
-                                gw.localIP = y.Address.ToString();
+                                gw.localIP = unicastAddress.Address.ToString();
                             }
  
                         }
@@ -123,12 +123,12 @@ namespace NorviLin
                     System.Net.NetworkInformation.IPInterfaceProperties ipInterfaceProperties = n.GetIPProperties();
                     string tempId = n.GetIPProperties().GetIPv4Properties().Index.ToString();
 
-                    foreach (System.Net.NetworkInformation.UnicastIPAddressInformation y in ipInterfaceProperties.UnicastAddresses)
+                    foreach (System.Net.NetworkInformation.UnicastIPAddressInformation unicastAddress in ipInterfaceProperties.UnicastAddresses)
                     {
-                        if (y.Address.ToString().StartsWith("192."))
+                        if (unicastAddress.Address.ToString().StartsWith("192."))
                         {
                             string ip2check = GetInterface(ip);
-                            if (ip2check == y.Address.ToString())
+                            if (ip2check == unicastAddress.Address.ToString())
                             {
                                 ifId = tempId;
                             }

@@ -40,12 +40,12 @@ namespace NorviLin
             process.StartInfo.UseShellExecute = false;
             process.StartInfo.RedirectStandardOutput = true;
             process.Start();
-            string abc = process.StandardOutput.ReadToEnd();
+            string routePrint = process.StandardOutput.ReadToEnd();
             process.Close();
 
             char[] delimiters = new char[] { '\r', '\n' };
             string[] splitted ;
-            splitted = abc.Split(delimiters, StringSplitOptions.RemoveEmptyEntries);
+            splitted = routePrint.Split(delimiters, StringSplitOptions.RemoveEmptyEntries);
             for (int i = 0; i < splitted.Length; i++)
             {
                 string aux = splitted[i].Trim();
@@ -116,9 +116,9 @@ namespace NorviLin
             }
         }
 
-        public static void UpdateRoutes_NonCapPlus(string ip, string intIP,string Netowrk_id)
+        public static void UpdateRoutes_NonCapPlus(string ip, string intIP,string network_id)
         {
-            string command = "route add " + ip + " mask 255.255.255.255 " + intIP + " metric 50" + " IF " + Netowrk_id;
+            string command = "route add " + ip + " mask 255.255.255.255 " + intIP + " metric 50" + " IF " + network_id;
             ExecuteCommand(command);
         }
 
@@ -136,9 +136,9 @@ namespace NorviLin
             process.StartInfo.UseShellExecute = false;
             process.StartInfo.RedirectStandardOutput = true;
             process.Start();
-            string abc = process.StandardOutput.ReadToEnd();
+            string routePrint = process.StandardOutput.ReadToEnd();
             process.Close();
-            if (abc.Contains(radioIP + " "))
+            if (routePrint.Contains(radioIP + " "))
             {
                 routeExist_b = true;
             }
@@ -164,17 +164,17 @@ namespace NorviLin
             process.StartInfo.RedirectStandardOutput = true;
             process.Start();
 
-            string abc = process.StandardOutput.ReadToEnd();
+            string routePrint = process.StandardOutput.ReadToEnd();
             process.Close();
             routeTable = new RouteTableInfo();
             routeTable.time = DateTime.Now;
-            routeTable.routeString = abc;
+            routeTable.routeString = routePrint;
 
             //Get the substring that has the IP. Then get the first ocurrence of "gatewayIP". 
             //If the substring between them consists of "255.255.255.255" and spaces, it is properly set. If not, delete both routes and set again. Repeater has been changed.
-            if ((abc.Contains(radioIP + "  255.255.255.255    " + gwip)))
+            if ((routePrint.Contains(radioIP + "  255.255.255.255    " + gwip)))
             {
-                string s1 = (abc.Substring(abc.IndexOf(radioIP + " ")));
+                string s1 = (routePrint.Substring(routePrint.IndexOf(radioIP + " ")));
                 if (s1.Contains(gwip))
                 {
                     int index_gwip_first_occ_after_ip = s1.IndexOf(gwip);
@@ -198,7 +198,7 @@ namespace NorviLin
         /// <returns></returns>
         public static bool checkIfAlreadyPresent_withBuffer(string radioIP, string gwip)
         {
-            string abc = "";
+            string routePrint = "";
             bool routeExist_b = false;
 
             if (routeTable != null)
@@ -206,7 +206,7 @@ namespace NorviLin
                 if (routeTable.time.AddMinutes(5) > DateTime.Now)
                 {
                     //We are still inside the buffer, use the cached route table
-                    abc = routeTable.routeString;
+                    routePrint = routeTable.routeString;
                 }
                 else
                 {
@@ -217,11 +217,11 @@ namespace NorviLin
                     process1.StartInfo.UseShellExecute = false;
                     process1.StartInfo.RedirectStandardOutput = true;
                     process1.Start();
-                    abc = process1.StandardOutput.ReadToEnd();
+                    routePrint = process1.StandardOutput.ReadToEnd();
                     process1.Close();
                     routeTable = new RouteTableInfo();
                     routeTable.time = DateTime.Now;
-                    routeTable.routeString = abc;
+                    routeTable.routeString = routePrint;
                 }
             }
             else
@@ -233,17 +233,17 @@ namespace NorviLin
                 process1.StartInfo.UseShellExecute = false;
                 process1.StartInfo.RedirectStandardOutput = true;
                 process1.Start();
-                abc = process1.StandardOutput.ReadToEnd();
+                routePrint = process1.StandardOutput.ReadToEnd();
                 process1.Close();
                 routeTable = new RouteTableInfo();
                 routeTable.time = DateTime.Now;
-                routeTable.routeString = abc;
+                routeTable.routeString = routePrint;
             }
             //Get the substring that has the IP. Then get the first ocurrence of "gatewayIP". 
             //If the substring between them consists of "255.255.255.255" and spaces, it is properly set. If not, delete both routes and set again. Repeater has been changed.
-            if ((abc.Contains(radioIP + "  255.255.255.255    " + gwip)))
+            if ((routePrint.Contains(radioIP + "  255.255.255.255    " + gwip)))
             {
-                string s1 = (abc.Substring(abc.IndexOf(radioIP + " ")));
+                string s1 = (routePrint.Substring(routePrint.IndexOf(radioIP + " ")));
                 if (s1.Contains(gwip))
                 {
                     int index_gwip_first_occ_after_ip = s1.IndexOf(gwip);
@@ -271,7 +271,7 @@ namespace NorviLin
             process.StartInfo.UseShellExecute = false;
             process.StartInfo.RedirectStandardOutput = true;
             process.Start();
-            string abc = process.StandardOutput.ReadToEnd();
+            process.StandardOutput.ReadToEnd();
             process.Close();
         }
 
@@ -310,7 +310,7 @@ namespace NorviLin
                 process.StartInfo.UseShellExecute = false;
                 process.StartInfo.RedirectStandardOutput = true;
                 process.Start();
-                string abc = process.StandardOutput.ReadToEnd();
+                process.StandardOutput.ReadToEnd();
                 process.Close();
                 if (checkRouteTable(serial_IP) == false)
                 {
@@ -335,7 +335,7 @@ namespace NorviLin
                 process.StartInfo.UseShellExecute = false;
                 process.StartInfo.RedirectStandardOutput = true;
                 process.Start();
-                string abc = process.StandardOutput.ReadToEnd();
+                process.StandardOutput.ReadToEnd();
                 process.Close();
                 if (checkRouteTable(serial_IP) == false)
                 {
