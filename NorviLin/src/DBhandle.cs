@@ -521,11 +521,11 @@ namespace NorviLin
 
                 String commandAddressStr = "update address set address=@value where address_hash=@hash;";
                 Utils.ConsWrite(DebugMSG_Type.DB, "UpdateAddressValue in DB: " + commandAddressStr);
-                MySqlCommand insertCommandAddress = new MySqlCommand(commandAddressStr, lConnection);
-                insertCommandAddress.Parameters.AddWithValue("@value", addr.Value);
-                insertCommandAddress.Parameters.AddWithValue("@hash", addr.addr_hash);
+                MySqlCommand updateCommandAddress = new MySqlCommand(commandAddressStr, lConnection);
+                updateCommandAddress.Parameters.AddWithValue("@value", addr.Value);
+                updateCommandAddress.Parameters.AddWithValue("@hash", addr.addr_hash);
                 lConnection.Open();
-                insertCommandAddress.ExecuteNonQuery();
+                updateCommandAddress.ExecuteNonQuery();
                 lConnection.Close();
                 Utils.ConsWrite(DebugMSG_Type.always, String.Format("Update Address inserted in {0} ms [DB]", DateTime.Now.Subtract(start).Milliseconds));
             }
@@ -543,17 +543,17 @@ namespace NorviLin
             {
                 using (MySqlConnection lConnection = new MySqlConnection(MyConString))
                 {
-                    String commandAddressStr = 
+                    String commandStr = 
                         "INSERT into gateway_status (date_created,gateway_id,is_connected) values ('" 
                         + DateTime.Now.ToUniversalTime().ToString("yyyy:MM:dd HH:mm:ss") + "'," 
                         + "(select id from gateway where code=@code)," 
                         + status + ")";
                     
-                    MySqlCommand insertCommandAddress = new MySqlCommand(commandAddressStr, lConnection);
-                    insertCommandAddress.Parameters.AddWithValue("@code", gatewayID);
+                    MySqlCommand insertCommand = new MySqlCommand(commandStr, lConnection);
+                    insertCommand.Parameters.AddWithValue("@code", gatewayID);
 
                     lConnection.Open();
-                    insertCommandAddress.ExecuteNonQuery();
+                    insertCommand.ExecuteNonQuery();
                     lConnection.Close();
                 }
                 Utils.ConsWrite(DebugMSG_Type.DB, string.Format("GW Status inserted in {0} ms [DB]", DateTime.Now.Subtract(start).Milliseconds));
@@ -573,13 +573,13 @@ namespace NorviLin
             try
             {
                 MySqlConnection lConnection = new MySqlConnection(MyConString);
-                String commandAddressStr = "INSERT into gateway_status (date_created,gateway_id, is_connected, message) values ('" + DateTime.Now.ToUniversalTime().ToString("yyyy:MM:dd HH:mm:ss") + "',(select id from gateway where code=@code)," + status + ",@message)";
-                MySqlCommand insertCommandAddress = new MySqlCommand(commandAddressStr, lConnection);
-                insertCommandAddress.Parameters.AddWithValue("@code", gatewayID);
-                insertCommandAddress.Parameters.AddWithValue("@message", message);
+                String commandStr = "INSERT into gateway_status (date_created,gateway_id, is_connected, message) values ('" + DateTime.Now.ToUniversalTime().ToString("yyyy:MM:dd HH:mm:ss") + "',(select id from gateway where code=@code)," + status + ",@message)";
+                MySqlCommand insertCommand = new MySqlCommand(commandStr, lConnection);
+                insertCommand.Parameters.AddWithValue("@code", gatewayID);
+                insertCommand.Parameters.AddWithValue("@message", message);
 
                 lConnection.Open();
-                insertCommandAddress.ExecuteNonQuery();
+                insertCommand.ExecuteNonQuery();
                 lConnection.Close();
                 Utils.ConsWrite(DebugMSG_Type.DB, string.Format("GW Status inserted in {0} ms [DB]", DateTime.Now.Subtract(start).Milliseconds));
                 return true;
@@ -597,11 +597,11 @@ namespace NorviLin
             try
             {
                 MySqlConnection lConnection = new MySqlConnection(MyConString);
-                String commandAddressStr = "INSERT into alert_event (date_created,alert_type_id,unit_id) values ('" + DateTime.Now.ToUniversalTime().ToString("yyyy:MM:dd HH:mm:ss") + "'," + alert.AlertDbID + "," + alert.UnitDbID +")";
-                Console.WriteLine("query:" + commandAddressStr);
-                MySqlCommand insertCommandAddress = new MySqlCommand(commandAddressStr, lConnection);
+                String commandStr = "INSERT into alert_event (date_created,alert_type_id,unit_id) values ('" + DateTime.Now.ToUniversalTime().ToString("yyyy:MM:dd HH:mm:ss") + "'," + alert.AlertDbID + "," + alert.UnitDbID +")";
+                Console.WriteLine("query:" + commandStr);
+                MySqlCommand insertCommand = new MySqlCommand(commandStr, lConnection);
                 lConnection.Open();
-                insertCommandAddress.ExecuteNonQuery();
+                insertCommand.ExecuteNonQuery();
                 lConnection.Close();
                 Utils.ConsWrite(DebugMSG_Type.DB, string.Format("Alert inserted in {0} ms [DB]", DateTime.Now.Subtract(start).Milliseconds));
             }
