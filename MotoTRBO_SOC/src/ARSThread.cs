@@ -191,10 +191,10 @@ namespace MotoTRBO_SOC
 
             Char[] sep = { '.' };
             string[] node = ep.Address.ToString().Split(sep);
-            UInt32 rson_node = Convert.ToUInt32(node[3]) + Convert.ToUInt32(node[2]) * 256 + Convert.ToUInt32(node[1]) * 256 * 256;
+            UInt32 radioNumber = Convert.ToUInt32(node[3]) + Convert.ToUInt32(node[2]) * 256 + Convert.ToUInt32(node[1]) * 256 * 256;
             String actualIP = node[0] + "." + node[1] + "." + node[2] + "." + node[3];
 
-            String radioID = rson_node.ToString();
+            String radioID = radioNumber.ToString();
 
             header_T ARSprops = DecodePacket(receiveBytes);
 

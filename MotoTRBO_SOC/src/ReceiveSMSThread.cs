@@ -111,10 +111,10 @@ namespace MotoTRBO_SOC
             Int32 idx   = 0;
             Char[] sep  = { '.' };
             string[] node   = RemoteIpEndPoint.Address.ToString().Split(sep);
-            UInt32 rson_node = Convert.ToUInt32(node[3])
+            UInt32 radioNumber = Convert.ToUInt32(node[3])
                              + Convert.ToUInt32(node[2]) * 256
                              + Convert.ToUInt32(node[1]) * 256 * 256;
-            string radioID = rson_node.ToString();
+            string radioID = radioNumber.ToString();
 
             Int32 length = data[0];
             length <<= 8;

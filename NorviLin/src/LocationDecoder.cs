@@ -32,12 +32,12 @@ namespace NorviLin
         }
 
 
-        public LocationDecoder(string radioID, byte[] data, bool testmode)
+        public LocationDecoder(string radioID, byte[] data, bool connectPlus)
         {
             this.radioID = radioID;
             try
             {
-                if (!testmode)
+                if (!connectPlus)
                     cell = DecodePacket(data);
                 else
                     cell = DecodePacket_Connect_plus(data);

@@ -4,9 +4,9 @@ namespace NorviLin
 {
     public class Utils
     {
-        public static string ID2IP(string p_CAI, string p_radioIP)
+        public static string ID2IP(string p_CAI, string p_radioID)
         {
-            UInt32 radioID = System.Convert.ToUInt32(p_radioIP);
+            UInt32 radioID = System.Convert.ToUInt32(p_radioID);
             if (radioID > 16777215) //16 777 215
             {
                 throw (new Exception("Radio ID out of range"));
@@ -20,10 +20,10 @@ namespace NorviLin
             return ip;
         }
 
-        public static byte[] ID2ByteARR(string p_CAI, string p_radioIP)
+        public static byte[] ID2ByteARR(string p_CAI, string p_radioID)
         {
             byte[] addr = new byte[4];
-            UInt32 radioID = System.Convert.ToUInt32(p_radioIP);
+            UInt32 radioID = System.Convert.ToUInt32(p_radioID);
             if (radioID > 16777215) //16 777 215
             {
                 throw (new Exception("Radio ID out of range"));
