@@ -187,8 +187,6 @@ namespace MotoTRBO_SOC
                                         UdpClient udpClient)
         {
 
-            String returnData = Encoding.ASCII.GetString(receiveBytes);
-
             Char[] sep = { '.' };
             string[] node = ep.Address.ToString().Split(sep);
             UInt32 radioNumber = Convert.ToUInt32(node[3]) + Convert.ToUInt32(node[2]) * 256 + Convert.ToUInt32(node[1]) * 256 * 256;
@@ -203,7 +201,7 @@ namespace MotoTRBO_SOC
 
             if (ARSprops.pdu_type == 0 || ARSprops.pdu_type == 1)
             {
-                OnArsReceived(radioID, ARSprops.pdu_type == 0 ? true : false);
+                OnArsReceived(radioID, ARSprops.pdu_type == 0);
             }
 
             Utils.ConsWrite(DebugMSG_Type.ARS, "»»» ARS " + arsType + " from " + radioID);
@@ -296,21 +294,21 @@ namespace MotoTRBO_SOC
 
             switch (p.pdu_type)
             {
-                case (Byte)0x00: Utils.ConsWrite(DebugMSG_Type.ARS, "ARS Registration"); break;
-                case (Byte)0x0F: Utils.ConsWrite(DebugMSG_Type.ARS, "Query ACK"); break;
-                case (Byte)0x01: Utils.ConsWrite(DebugMSG_Type.ARS, "Deregistration message"); break;
+                case 0x00: Utils.ConsWrite(DebugMSG_Type.ARS, "ARS Registration"); break;
+                case 0x0F: Utils.ConsWrite(DebugMSG_Type.ARS, "Query ACK"); break;
+                case 0x01: Utils.ConsWrite(DebugMSG_Type.ARS, "Deregistration message"); break;
                 default: Utils.ConsWrite(DebugMSG_Type.ARS, "Unknown ARS message"); break;
             }
 
             Int32 i = 3;// In ARS packet, NumberOfAddresses is 0, always.
-            Int32 end = Math.Min((Int32)(data[0]*256 + data[1]) + 2, data.Length);
+            Int32 end = Math.Min(data[0]*256 + data[1] + 2, data.Length);
             if(i >= end)
                     return p;
 
             //Extract events, if present
             if (p.ext == true)
             {
-                Byte event_param = (Byte)((Byte)data[i] >> 4);
+                Byte event_param = (Byte)(data[i] >> 4);
 
                 switch (event_param)
                 {
@@ -327,7 +325,7 @@ namespace MotoTRBO_SOC
             if (i >= end)
                     return p;
             
-            Byte pdu_len  = (Byte)data[i];
+            Byte pdu_len  = data[i];
             i++;
             if (i >= end)
                     return p;

@@ -186,17 +186,15 @@ namespace MotoTRBO_SOC
                             // Add Config, seems to be missing
 
                             source.AddConfig(item.Key.ToString());
-                            foreach (ConfigValues a in item.Value)
+                            foreach (ConfigValues configValue in item.Value)
                             {
-                                ConfigValues configValue = a;
                                 source.Configs[item.Key.ToString()].Set(configValue.ToString(), configValue.GetDefaultValue());
                             }
                         }
                         else
                         {
-                            foreach (ConfigValues a in item.Value)
+                            foreach (ConfigValues configValue in item.Value)
                             {
-                                ConfigValues configValue = a;
                                 if (source.Configs[item.Key.ToString()].Get(configValue.ToString()) == null)
                                     source.Configs[item.Key.ToString()].Set(configValue.ToString(), configValue.GetDefaultValue());
                             }

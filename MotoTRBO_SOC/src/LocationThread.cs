@@ -313,8 +313,7 @@ namespace MotoTRBO_SOC
 
             for (int i = 0; i < data.Length; i++)
             {
-                int cur = data[i];
-                ret += "0x" + cur.ToString("X") + " ";
+                ret += "0x" + data[i].ToString("X") + " ";
             }
             return ret;
         }
@@ -327,8 +326,7 @@ namespace MotoTRBO_SOC
 
             for (int i = startIndex; i < startIndex + len && i < data.Length; i++)
             {
-                int cur = data[i];
-                ret += "0x" + cur.ToString("X") + " ";
+                ret += "0x" + data[i].ToString("X") + " ";
             }
             return ret;
         }
@@ -588,7 +586,7 @@ namespace MotoTRBO_SOC
         /// </summary>
         public bool isOnline()
         {
-            return (udpClient == null) ? false : true;
+            return udpClient != null;
         }
     }
 }

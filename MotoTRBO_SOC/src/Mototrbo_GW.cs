@@ -146,7 +146,7 @@ namespace MotoTRBO_SOC
                 Utils.ConsWrite(DebugMSG_Type.Email_ARS, "Subject: " + message.Subject);
                 if (message.MessageBody.Count > 0)
                 {
-                    Utils.ConsWrite(DebugMSG_Type.Email_ARS, "Text: " + (string)message.MessageBody[message.MessageBody.Count-1]);
+                    Utils.ConsWrite(DebugMSG_Type.Email_ARS, "Text: " + message.MessageBody[message.MessageBody.Count-1]);
                 }
 
                 // Only the last body part is parsed for an id and text.
@@ -156,7 +156,7 @@ namespace MotoTRBO_SOC
                 if (process.id != "" && process.text == "")
                 {
 
-                    Utils.ConsWrite(DebugMSG_Type.Email_ARS, "Incorrect email body " + (string)message.MessageBody[message.MessageBody.Count - 1]);
+                    Utils.ConsWrite(DebugMSG_Type.Email_ARS, "Incorrect email body " + message.MessageBody[message.MessageBody.Count - 1]);
 
                 }
                 else if (process.id != "" && process.text != "")

@@ -50,7 +50,6 @@ namespace MotoTRBO_SOC
                     MotoTRBO_GW.lastSMSThreadUpdate = System.DateTime.Now;
                     IPEndPoint RemoteIpEndPoint = new IPEndPoint(IPAddress.Any, 0);
                     Byte[] receiveBytes         = MotoTRBO_GW.smsUDPclient.Receive(ref RemoteIpEndPoint);
-                    String returnData           = Encoding.ASCII.GetString(receiveBytes);
 
                     header_T p = DecodePacket(receiveBytes, RemoteIpEndPoint);
 

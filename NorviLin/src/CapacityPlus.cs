@@ -15,7 +15,6 @@ namespace NorviLin
             ProcessStartInfo ProcessInfo;
             Process Process;
             ProcessInfo = new ProcessStartInfo("cmd.exe", "/c " + command);
-            Process = new Process();
             ProcessInfo.UseShellExecute = false;
             Process = Process.Start(ProcessInfo);
             Process.WaitForExit();
@@ -28,7 +27,6 @@ namespace NorviLin
             Process Process;            
 
             ProcessInfo = new ProcessStartInfo("cmd.exe", "/c route print");
-            Process = new Process();
             
             ProcessInfo.UseShellExecute = false;
             ProcessInfo.RedirectStandardOutput = true;            
@@ -120,7 +118,7 @@ namespace NorviLin
                             }
                         }
 
-                        lstTrboIPsInUse.Add((GatewayID_IP)tempGwID);
+                        lstTrboIPsInUse.Add(tempGwID);
                     }
                 }                
             }

@@ -208,9 +208,8 @@ namespace NorviLin
                                         SUi.DBid = dbid;
                                         SUi.suid = suid;
                                         if (gatewayCode != "0")
-                                            SUi.ARSon = (reader.GetInt32(4) == 1 ? 1 : 0) == 1 ? true : false;
-                                        int rrate = reader.GetInt32(2);
-                                        SUi.repInterval = rrate;
+                                            SUi.ARSon = reader.GetInt32(4) == 1;
+                                        SUi.repInterval = reader.GetInt32(2);
                                         String unitName = reader.GetString(3);
                                         bool _newInterval = false;
 
@@ -742,10 +741,9 @@ namespace NorviLin
                         while (reader.Read())
                         {
                             LOGS.LOG("@SMS@ Analyzing message: " + reader.GetInt32(0) + ", " + reader.GetInt64(1) + ", " + reader.GetString(2));
-                            string tmp_suid = "" + reader.GetInt64(1);
                             SMSmsg tmp_msg = new SMSmsg();
                             tmp_msg.conf = true;
-                            tmp_msg.suid = tmp_suid;
+                            tmp_msg.suid = "" + reader.GetInt64(1);
                             tmp_msg.msg = reader.GetString(2);
                             tmp_msg.DBmsg_id = reader.GetUInt32(0);
 
@@ -840,10 +838,9 @@ namespace NorviLin
                         while (reader.Read())
                         {
                             Utils.ConsWrite(DebugMSG_Type.DEV, "Analyzing message: " + reader.GetInt32(0) + ", " + reader.GetInt64(1) + ", " + reader.GetString(2));
-                            string tmp_suid = "" + reader.GetInt64(1);
                             SMSmsg tmp_msg = new SMSmsg();
                             tmp_msg.conf = true;
-                            tmp_msg.suid = tmp_suid;
+                            tmp_msg.suid = "" + reader.GetInt64(1);
                             tmp_msg.msg = reader.GetString(2);
                             tmp_msg.DBmsg_id = reader.GetUInt32(0);
                             _outMsgs.Add(tmp_msg);
@@ -881,10 +878,9 @@ namespace NorviLin
                         while (reader.Read())
                         {
                             count++;
-                            string tmp_suid = "" + reader.GetInt64(1);
                             POLLmsg tmp_msg = new POLLmsg();
                             tmp_msg.DBid = reader.GetInt32(0);
-                            tmp_msg.suid = tmp_suid;
+                            tmp_msg.suid = "" + reader.GetInt64(1);
                             tmp_msg.created = reader.GetDateTime(2);
                             tmp_msg.read = DateTime.Now.ToUniversalTime();
 
@@ -940,10 +936,9 @@ namespace NorviLin
                         MySqlDataReader reader = lCommand.ExecuteReader();
                         while (reader.Read())
                         {
-                            string tmp_suid = "" + reader.GetInt64(1);
                             POLLmsg tmp_msg = new POLLmsg();
                             tmp_msg.DBid = reader.GetInt32(0);
-                            tmp_msg.suid = tmp_suid;
+                            tmp_msg.suid = "" + reader.GetInt64(1);
                             tmp_msg.created = reader.GetDateTime(2);
                             tmp_msg.read = DateTime.Now.ToUniversalTime();
 

@@ -29,8 +29,7 @@ namespace NorviLin
                              "\nType -r  for Reporting interval;" +
                              "\nType -gl for last GPS time table;" +
                              "\nType -g  for GPS requests pennding messages;\n";
-            var encoder = System.Text.Encoding.ASCII;
-            byte[] buffer = encoder.GetBytes(welcome);
+            byte[] buffer = Encoding.ASCII.GetBytes(welcome);
             tcp.Send(buffer, buffer.Length, ns);
         }
         void tcp_OnMessageRecv(byte[] data, int recv, NetworkStream ns)
@@ -61,8 +60,7 @@ namespace NorviLin
                     response = "Unknown command :" + request;
                     break;
             }
-            var encoder = System.Text.Encoding.ASCII;
-            byte[] buffer = encoder.GetBytes(response);
+            byte[] buffer = Encoding.ASCII.GetBytes(response);
             tcp.Send(buffer, buffer.Length, ns);
 
         }

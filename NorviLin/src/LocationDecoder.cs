@@ -524,8 +524,7 @@ namespace NorviLin
             {
                 for (int i = 0; i < data.Length; i++)
                 {
-                    int val = (int)data[i];
-                    nr += "0x" + (val).ToString("X") + " ";
+                    nr += "0x" + data[i].ToString("X") + " ";
                 }
             }
             catch (Exception err)
@@ -541,8 +540,7 @@ namespace NorviLin
             if (startIndex > data.Length) return "";
             for (int i = startIndex; i < startIndex + len && i < data.Length; i++)
             {
-                int val = (int)data[i];
-                nr += "0x" + (val).ToString("X") + " ";//conver to hex string format
+                nr += "0x" + data[i].ToString("X") + " ";//conver to hex string format
             }
             return nr;
         }
@@ -556,7 +554,7 @@ namespace NorviLin
             {
                 for (int i = startIndex; i < startIndex + len && i < data.Length; i++)
                 {
-                    nr += ((int)data[i] * (long)Math.Pow(256, start--));
+                    nr += (data[i] * (long)Math.Pow(256, start--));
                 }
             }
             catch (Exception err)
@@ -600,7 +598,7 @@ namespace NorviLin
             int count = 0;
             while ((tmp & 0x80) != 0)
             {
-                val |= ((int)tmp ^ 0x80);
+                val |= (tmp ^ 0x80);
                 val <<= 7;
                 count++;
                 tmp = data[startIndex + count];
@@ -612,7 +610,7 @@ namespace NorviLin
             {
                 count++;//for the unused currently altitude type home/absolute
             }
-            return (double)val;
+            return val;
         }
         private DateTime ProcessTime(byte[] data, int startIndex, int len)
         {
@@ -663,7 +661,7 @@ namespace NorviLin
             {
                 isNeg = true;
             }
-            ulong ans = (ulong)data[startIndex];
+            ulong ans = data[startIndex];
             if (isNeg) ans ^= 0x80;//turn off bit highest first bit is indicator of negative.
 
             ans <<= 8;
@@ -673,7 +671,7 @@ namespace NorviLin
             ans <<= 8;
             ans |= data[startIndex + 3];
 
-            double dAns = (double)ans;
+            double dAns = ans;
             //move from 23bits to 32bits on scale + include sign for negatives.
             dAns *= 90;
             dAns /= 1024;
@@ -697,7 +695,7 @@ namespace NorviLin
             {
                 isNeg = true;
             }
-            ulong ans = (ulong)data[startIndex];
+            ulong ans = data[startIndex];
             if (isNeg) ans ^= 0x80;//turn off highest bit for unsigned.
             ans <<= 8;
             ans |= data[startIndex + 1];
@@ -706,7 +704,7 @@ namespace NorviLin
             ans <<= 8;
             ans |= data[startIndex + 3];
 
-            double dAns = (double)ans;
+            double dAns = ans;
             //move from 24bits to 32bits on scale + include sign for negatives.
             dAns *= 360;
             dAns /= 1024;

@@ -67,8 +67,7 @@ namespace NorviLin
             string ret = "";
             try
             {
-                string ip = IPstr;
-                string[] splitip = ip.Split('.');
+                string[] splitip = IPstr.Split('.');
                 int last_octet = Convert.ToInt32(splitip[3]);
                 last_octet = last_octet + 1;
                 splitip[3] = last_octet.ToString();
@@ -88,8 +87,7 @@ namespace NorviLin
             string ret = "";
             try
             {
-                string ip = IPstr;
-                string[] splitip = ip.Split('.');
+                string[] splitip = IPstr.Split('.');
                 int last_octet = Convert.ToInt32(splitip[3]);
                 last_octet = last_octet - 1;
                 splitip[3] = last_octet.ToString();

@@ -16,7 +16,6 @@ namespace NorviLin
         private static void ExecuteCommand(string command)
         {
             Process process = new Process();
-            process = new Process();
             process.StartInfo.FileName = "route.exe";
             string args = command.StartsWith("route ") ? command.Substring("route ".Length) : command;
             process.StartInfo.Arguments = args;
@@ -33,10 +32,8 @@ namespace NorviLin
         private static void DeletePreviousTRBORoutes()
         {
             Process process = new Process();
-            process = new Process();
             process.StartInfo.FileName = "cmd.exe";
-            string args = "/c route print";
-            process.StartInfo.Arguments = args;
+            process.StartInfo.Arguments = "/c route print";
             process.StartInfo.UseShellExecute = false;
             process.StartInfo.RedirectStandardOutput = true;
             process.Start();
@@ -265,7 +262,6 @@ namespace NorviLin
         public static void deleteRoute(string ip)
         {
             Process process = new Process();
-            process = new Process();
             process.StartInfo.FileName = "route.exe";
             process.StartInfo.Arguments = "delete " + ip;
             process.StartInfo.UseShellExecute = false;
@@ -303,7 +299,6 @@ namespace NorviLin
                     deleteRoute(serial_IP);
                 }
                 Process process = new Process();
-                process = new Process();
                 process.StartInfo.FileName = "route.exe";
                 process.StartInfo.Arguments = "add " + serial_IP + " mask 255.255.255.255 " + gatewayIP + " metric 40" + " IF " + gatewayInterfaceID;
                 Utils.WriteLine(process.StartInfo.Arguments, ConsoleColor.Yellow);
@@ -329,7 +324,6 @@ namespace NorviLin
             if (checkIfAlreadyPresent_withBuffer(serial_IP, gatewayIP) == false)
             {
                 Process process = new Process();
-                process = new Process();
                 process.StartInfo.FileName = "route.exe";
                 process.StartInfo.Arguments = "add " + serial_IP + " mask 255.255.255.255 " + gatewayIP + " metric 40" + " IF " + gatewayInterfaceID;
                 process.StartInfo.UseShellExecute = false;

@@ -41,8 +41,7 @@ namespace NorviLin
             {
                 for (int i = startIndex; (i < (startIndex + len) && i < data.Length); i++)
                 {
-                    int c = (int)data[i];
-                    recStr += "0x" + c.ToString("X") + " ";
+                    recStr += "0x" + data[i].ToString("X") + " ";
                 }
                 return recStr;
             }
@@ -60,14 +59,13 @@ namespace NorviLin
 
         public static int GetSecondsLocalFromDT(DateTime param)
         {
-            DateTime dt = param;
             long time;
             DateTime start = new DateTime(1970, 1, 1, 0, 0, 0, 0);
 
             DateTime d = new DateTime(1970, 1, 1, 0, 0, 0, 0);
             DateTime d2 = d.ToLocalTime();
             var ts2 = d2 - d;
-            var ts = dt - start;
+            var ts = param - start;
 
             if (TimeZone.CurrentTimeZone.IsDaylightSavingTime(param))
                 time = (long)ts.TotalSeconds - (long)ts2.TotalSeconds - 3600;
@@ -109,9 +107,7 @@ namespace NorviLin
         }
         public static string Compute4digitALG(double lat, double lng)
         {
-            string ALG = "";
-            ALG = String.Format("{0:0.0000}", lat) + String.Format("{0:0.0000}", lng);
-            return ALG;
+            return String.Format("{0:0.0000}", lat) + String.Format("{0:0.0000}", lng);
         }
 
         public static int GetDBidFromSUID(string suid)
