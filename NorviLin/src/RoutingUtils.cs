@@ -171,11 +171,11 @@ namespace NorviLin
             //If the substring between them consists of "255.255.255.255" and spaces, it is properly set. If not, delete both routes and set again. Repeater has been changed.
             if ((routePrint.Contains(radioIP + "  255.255.255.255    " + gwip)))
             {
-                string s1 = (routePrint.Substring(routePrint.IndexOf(radioIP + " ")));
-                if (s1.Contains(gwip))
+                string radioRoute = (routePrint.Substring(routePrint.IndexOf(radioIP + " ")));
+                if (radioRoute.Contains(gwip))
                 {
-                    int index_gwip_first_occ_after_ip = s1.IndexOf(gwip);
-                    string substring = s1.Remove(index_gwip_first_occ_after_ip + gwip.Length);
+                    int index_gwip_first_occ_after_ip = radioRoute.IndexOf(gwip);
+                    string substring = radioRoute.Remove(index_gwip_first_occ_after_ip + gwip.Length);
                     substring = substring.Replace(radioIP, "");
                     substring = substring.Replace(gwip, "");
                     substring = substring.Replace("255.255.255.255", "");
@@ -240,11 +240,11 @@ namespace NorviLin
             //If the substring between them consists of "255.255.255.255" and spaces, it is properly set. If not, delete both routes and set again. Repeater has been changed.
             if ((routePrint.Contains(radioIP + "  255.255.255.255    " + gwip)))
             {
-                string s1 = (routePrint.Substring(routePrint.IndexOf(radioIP + " ")));
-                if (s1.Contains(gwip))
+                string radioRoute = (routePrint.Substring(routePrint.IndexOf(radioIP + " ")));
+                if (radioRoute.Contains(gwip))
                 {
-                    int index_gwip_first_occ_after_ip = s1.IndexOf(gwip);
-                    string substring = s1.Remove(index_gwip_first_occ_after_ip + gwip.Length);
+                    int index_gwip_first_occ_after_ip = radioRoute.IndexOf(gwip);
+                    string substring = radioRoute.Remove(index_gwip_first_occ_after_ip + gwip.Length);
                     substring = substring.Replace(radioIP, "");
                     substring = substring.Replace(gwip, "");
                     substring = substring.Replace("255.255.255.255", "");
