@@ -9,7 +9,7 @@ using NUnit.Framework;
 
 namespace GatewayTests
 {
-    /// <summary>NorviLin's jobs for callers other than the gateway program.</summary>
+    /// <summary>What NorviLin offers callers other than the gateway program.</summary>
     [NonParallelizable]
     public class LibraryTests
     {

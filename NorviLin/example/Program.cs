@@ -3,7 +3,7 @@ using System.Net;
 using System.Threading;
 using NorviLin;
 
-// NorviLin's jobs for callers other than the gateway program, against the local MariaDB and mail
+// What NorviLin offers callers other than the gateway program, against the local MariaDB and mail
 // servers (scripts/setup-db.sh local, scripts/setup-mail.sh) and the address stand-in
 // (stubs/geocoder.py on ports 8089 and 10116). Argument: the gateway code (10001).
 class Program

@@ -18,7 +18,7 @@ namespace GatewayTests
     /// Units 1234 and 1235 are this gateway's, 999 is not.
     /// </summary>
     [TestFixture, NonParallelizable]
-    public class GatewayJobsTests
+    public class StartedGatewayTests
     {
         static readonly List<string> shown = new List<string>();
         string routeTable;
