@@ -418,7 +418,6 @@ namespace MotoTRBO_SOC
                     {
                     foreach(DictionaryEntry p in SN_Queues.ht_SUInfo)
                         {
-                        String SUID = (String)p.Key;
                         SUinfo info = (SUinfo)p.Value;
                         Console.WriteLine("    {0,-17}{1}", p.Key, p.Value);
                         LocationThread.SendTriggeredLocationSTOP(info.suid, LocationThread.REQ_ID);
